@@ -1,0 +1,87 @@
+/*
+ * Stand-in for the game engine's dialog classes (not the real engine): the GuiDialog base with its
+ * open/close cycle, a composer that keeps the slot grids added to it so a caller can look at them,
+ * fixed element bounds and the slot layout constants. Nothing is drawn.
+ */
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Client;
+
+public abstract class GuiDialog : IDisposable
+{
+    protected ICoreClientAPI capi;
+    bool opened;
+
+    /* Raised after the dialog closed and OnGuiClosed ran. */
+    public event Action OnClosed;
+
+    protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
+
+    public abstract string ToggleKeyCombinationCode { get; }
+    public virtual bool IsDuplicate => false;
+    public virtual bool IsOpened() => opened;
+
+    public virtual bool TryOpen()
+    {
+        if (opened) return false;
+        opened = true;
+        OnGuiOpened();
+        return true;
+    }
+
+    public virtual bool TryClose()
+    {
+        if (!opened) return false;
+        opened = false;
+        OnGuiClosed();
+        OnClosed?.Invoke();
+        return true;
+    }
+
+    public virtual void OnGuiOpened() { }
+    public virtual void OnGuiClosed() { }
+    public virtual void Dispose() { }
+}
+
+public class GuiComposer
+{
+    public readonly List<GuiElementItemSlotGridBase> SlotGrids = new();
+
+    /* A grid of the given slots of the inventory, columns wide; clicks go out through sendPacket. */
+    public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null)
+    {
+        SlotGrids.Add(new GuiElementItemSlotGridBase
+        {
+            inventory = inventory, SendPacket = sendPacket, cols = columns, selectiveSlots = selectiveSlots, Bounds = bounds, Key = key
+        });
+        return this;
+    }
+}
+
+/* Bounds in unscaled units. */
+public class ElementBounds
+{
+    public double fixedX, fixedY, fixedWidth, fixedHeight;
+
+    public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
+        => new() { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+}
+
+public class GuiElementItemSlotGridBase
+{
+    public static double unscaledSlotPadding = 3;
+    public IInventory inventory;
+    public Action<object> SendPacket;
+    public int cols;
+    public int[] selectiveSlots;
+    public ElementBounds Bounds;
+    public string Key;
+}
+
+public class GuiElementPassiveItemSlot
+{
+    // The mod's own slot placeholders are 48 units square.
+    public static double unscaledSlotSize = 48;
+}
