@@ -11,7 +11,7 @@ namespace Vintagestory.API.Config
 {
     public static class Lang
     {
-        // Keyed "domain:key"; several games in one process (tests) share the same entries.
+        // Keyed "domain:key"; several games in one process (tests) share the same entries until a boot clears them.
         static readonly ConcurrentDictionary<string, string> entries = new();
 
         /* Adds one domain's entries; a key without a domain gets this one. */
@@ -19,6 +19,9 @@ namespace Vintagestory.API.Config
         {
             foreach (var e in lang) entries[e.Key.Contains(':') ? e.Key : domain + ":" + e.Key] = e.Value;
         }
+
+        /* Drops every entry; a booting game loads its own. */
+        public static void Clear() => entries.Clear();
 
         /* The translation, or the key itself when there is none. */
         public static string Get(string key, params object[] args) => GetIfExists(key, args) ?? key;
