@@ -46,7 +46,7 @@ for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";
         var stack = new ItemStack(what);
         try { if (parts.Length > 2) JsonConvert.DeserializeObject<BannerDesign>(parts[2]).ToStack(stack); }
         catch (Exception e) { Console.WriteLine("Bad design JSON: " + e.Message); continue; }
-        player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
+        game.Hold(player, stack);
         Console.WriteLine("Holding " + what.Code);
     }
     else if (line.Length > 0) Console.WriteLine("Type /command, hold <code> [design JSON], or quit.");

@@ -15,8 +15,6 @@ namespace LHCore.Ui;
 
 public abstract class LhBlockDialog : GuiDialog
 {
-    // The dialogs open now, to refuse a second one over the same inventory.
-    static readonly List<LhBlockDialog> open = new();
     readonly List<long> ticks = new();
 
     public InventoryBase Inventory { get; }
@@ -29,7 +27,8 @@ public abstract class LhBlockDialog : GuiDialog
     {
         BlockEntityPos = pos;
         Inventory = inventory;
-        IsDuplicate = open.Exists(d => d.Inventory == inventory);
+        // A second dialog over an inventory that one open dialog already shows is refused.
+        IsDuplicate = capi.Gui.OpenedGuis.OfType<LhBlockDialog>().Any(d => d.Inventory == inventory);
         Sfx.Capi = capi;
     }
 
@@ -41,7 +40,6 @@ public abstract class LhBlockDialog : GuiDialog
     public override void OnGuiOpened()
     {
         base.OnGuiOpened();
-        open.Add(this);
         Content = W.Col(8, W.Txt(Title, T.Body(18f, Pal.Brass)), Body());
         foreach (var live in Content.All().OfType<Live>().ToList())
             ticks.Add(capi.Event.RegisterGameTickListener(_ => live.Refresh(), live.IntervalMs));
@@ -50,7 +48,6 @@ public abstract class LhBlockDialog : GuiDialog
     public override void OnGuiClosed()
     {
         base.OnGuiClosed();
-        open.Remove(this);
         foreach (var id in ticks) capi.Event.UnregisterGameTickListener(id);
         ticks.Clear();
         capi.Network.SendPacketClient(Inventory.Close(capi.World.Player));

@@ -34,6 +34,8 @@ namespace Vintagestory.API.Common
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval);
         void UnregisterGameTickListener(long listenerId);
+        // Runs once, millisecondDelay ms from now; UnregisterGameTickListener cancels it.
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
     }
 
     public interface IModLoader

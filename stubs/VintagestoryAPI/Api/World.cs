@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
         IPlayer PlayerByUid(string playerUid);
         // Null for a code that no block has.
         Block GetBlock(AssetLocation blockCode);
+        Item GetItem(AssetLocation itemCode);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32);
     }
 

@@ -2,7 +2,7 @@
  * Stand-in for the game engine's types that the mod reaches by name or patches (not the real
  * engine): the character dialog and the character inventory, the entity shape renderers, and the
  * texture reference of an item or block type. The character inventory holds 15 clothing slots,
- * each made by NewSlot, and keeps its slot count through ToTreeAttributes/FromTreeAttributes.
+ * each made by NewSlot, and keeps its slot count and stacks through ToTreeAttributes/FromTreeAttributes.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -41,9 +41,20 @@ namespace Vintagestory.Common
 
         protected virtual ItemSlot NewSlot(int slotId) => new ItemSlot(this);
 
-        public virtual void ToTreeAttributes(ITreeAttribute tree) => tree.SetInt("qslots", slots.Length);
+        // The slot count, and each filled slot's stack under its index.
+        public virtual void ToTreeAttributes(ITreeAttribute tree)
+        {
+            tree.SetInt("qslots", slots.Length);
+            for (int i = 0; i < slots.Length; i++)
+                if (slots[i].Itemstack is { } stack) { var t = new TreeAttribute(); stack.ToTree(t); tree["slot" + i] = t; }
+        }
 
-        public virtual void FromTreeAttributes(ITreeAttribute tree) => slots = GenSlots(tree.GetInt("qslots", slots.Length));
+        public virtual void FromTreeAttributes(ITreeAttribute tree)
+        {
+            slots = GenSlots(tree.GetInt("qslots", slots.Length));
+            for (int i = 0; i < slots.Length; i++)
+                if (tree.GetTreeAttribute("slot" + i) is { } t) slots[i].Itemstack = ItemStack.FromTree(t, Api.World);
+        }
     }
 }
 

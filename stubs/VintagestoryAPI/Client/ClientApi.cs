@@ -57,6 +57,8 @@ public interface IClientNetworkChannel : INetworkChannel
 public interface IGuiAPI
 {
     IconUtil Icons { get; }
+    // The dialogs open now, oldest first.
+    List<GuiDialog> OpenedGuis { get; }
     void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, int posx, int posy, int width, int height, int color);
 }
 

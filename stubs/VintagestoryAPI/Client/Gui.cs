@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game engine's dialog classes (not the real engine): the GuiDialog base with its
- * open/close cycle, a composer that keeps the slot grids added to it so a caller can look at them,
- * fixed element bounds and the slot layout constants. Nothing is drawn.
+ * open/close cycle (an open dialog is in the client's OpenedGuis), a composer that keeps the slot
+ * grids added to it so a caller can look at them, fixed element bounds and the slot layout
+ * constants. Nothing is drawn.
  */
 using System;
 using System.Collections.Generic;
@@ -27,6 +28,7 @@ public abstract class GuiDialog : IDisposable
     {
         if (opened) return false;
         opened = true;
+        capi.Gui.OpenedGuis.Add(this);
         OnGuiOpened();
         return true;
     }
@@ -35,6 +37,7 @@ public abstract class GuiDialog : IDisposable
     {
         if (!opened) return false;
         opened = false;
+        capi.Gui.OpenedGuis.Remove(this);
         OnGuiClosed();
         OnClosed?.Invoke();
         return true;

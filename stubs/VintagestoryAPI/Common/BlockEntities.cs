@@ -28,9 +28,9 @@ namespace Vintagestory.API.Common
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
 
-        public virtual void MarkDirty(bool redrawOnClient = false) { }
-        public long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval) => 0;
-        public void UnregisterDelayedCallback(long listenerId) { }
+        public virtual void MarkDirty(bool redrawOnClient = false) => (Api?.World as StandIn.GameWorld)?.BlockAccessor.EntityDirty(this, redrawOnClient);
+        public long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval) => Api.Event.RegisterCallback(onDelayedCallbackTick, millisecondInterval);
+        public void UnregisterDelayedCallback(long listenerId) => Api.Event.UnregisterGameTickListener(listenerId);
     }
 }
 
@@ -48,6 +48,24 @@ namespace Vintagestory.GameContent
         {
             base.Initialize(api);
             Inventory.LateInitialize(InventoryClassName + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
+        }
+
+        // The filled slots go into the tree under "inventory" by index; reading it back empties the others.
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            var inv = new TreeAttribute();
+            for (int i = 0; i < Inventory.Count; i++)
+                if (Inventory[i].Itemstack is { } stack) { var slot = new TreeAttribute(); stack.ToTree(slot); inv[i.ToString()] = slot; }
+            tree["inventory"] = inv;
+        }
+
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+        {
+            base.FromTreeAttributes(tree, worldForResolving);
+            if (tree.GetTreeAttribute("inventory") is not { } inv) return;
+            for (int i = 0; i < Inventory.Count; i++)
+                Inventory[i].Itemstack = inv.GetTreeAttribute(i.ToString()) is { } slot ? ItemStack.FromTree(slot, worldForResolving) : null;
         }
     }
 

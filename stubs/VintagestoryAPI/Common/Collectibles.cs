@@ -64,7 +64,9 @@ namespace Vintagestory.API.Common
         // Indexed by BlockFacing.Index.
         public bool[] SideSolid = new bool[6];
 
-        public virtual bool IsLiquid() => false;
+        internal bool Liquid;
+
+        public virtual bool IsLiquid() => Liquid;
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => false;
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
 
@@ -107,6 +109,22 @@ namespace Vintagestory.API.Common
 
         // Attributes are copied through their byte form, so the copy shares no subtree.
         public ItemStack Clone() => new(Collectible, StackSize) { Attributes = TreeAttribute.CreateFromBytes(((TreeAttribute)Attributes).ToBytes()) };
+
+        // Kept in a tree as its kind, code, size and attributes, and read back as the world's block or item of that code.
+        public void ToTree(ITreeAttribute tree)
+        {
+            tree.SetString("kind", Block != null ? "block" : "item");
+            tree.SetString("code", Collectible.Code.ToString());
+            tree.SetInt("size", StackSize);
+            tree["attributes"] = Attributes.Clone();
+        }
+
+        public static ItemStack FromTree(ITreeAttribute tree, IWorldAccessor world)
+        {
+            var code = new AssetLocation(tree.GetString("code"));
+            CollectibleObject c = tree.GetString("kind") == "block" ? world.GetBlock(code) : world.GetItem(code);
+            return c == null ? null : new ItemStack(c, tree.GetInt("size")) { Attributes = tree.GetTreeAttribute("attributes")?.Clone() ?? new TreeAttribute() };
+        }
     }
 
     public interface IRecipeBase { }

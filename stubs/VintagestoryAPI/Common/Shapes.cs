@@ -126,8 +126,9 @@ namespace Vintagestory.GameContent
         public IAnimator animator;
         public AnimatorRenderer renderer;
         readonly ICoreAPI api;
+        readonly BlockEntity be;
 
-        public BlockEntityAnimationUtil(ICoreAPI api, BlockEntity be) { this.api = api; }
+        public BlockEntityAnimationUtil(ICoreAPI api, BlockEntity be) { this.api = api; this.be = be; }
 
         // Tesselates the shape as the animated model would be built, asking texSource for every face.
         public MeshData InitializeAnimator(string cacheDictKey, Shape shape, ITexPositionSource texSource, Vec3f rotationDeg)
@@ -143,6 +144,8 @@ namespace Vintagestory.GameContent
         {
             if (animator == null || activeAnimationsByAnimCode.ContainsKey(meta.Code)) return false;
             activeAnimationsByAnimCode[meta.Code] = meta;
+            // The animated model now draws the entity, so its chunk mesh is redrawn without the static one.
+            be.MarkDirty(true);
             return true;
         }
 

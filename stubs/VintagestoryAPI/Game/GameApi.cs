@@ -25,7 +25,7 @@ public abstract partial class GameApi : ICoreAPI, IModLoader
     public GameLogger Logger { get; }
     public readonly List<ModSystem> Systems = new();
     public Dictionary<string, object> ObjectCache { get; } = new();
-    public readonly Dictionary<string, Type> BlockClasses = new(), BlockEntityClasses = new(), ItemClasses = new();
+    public readonly Dictionary<string, Type> BlockClasses = new() { ["LiquidContainer"] = typeof(GameLiquidContainer) }, BlockEntityClasses = new(), ItemClasses = new();
 
     protected GameApi(StandInGame game, EnumAppSide side)
     {
@@ -93,18 +93,11 @@ public partial class ClientApi : GameApi, ICoreClientAPI
     IClientEventAPI ICoreClientAPI.Event => Event;
     IGuiAPI ICoreClientAPI.Gui => Gui;
     public long ElapsedMilliseconds => Game.ElapsedMilliseconds;
-    public ITesselatorAPI Tesselator => throw new NotImplementedException();
-    public ITesselatorManager TesselatorManager => throw new NotImplementedException();
-    public IBlockTextureAtlasAPI BlockTextureAtlas => throw new NotImplementedException();
-    public IRenderAPI Render => throw new NotImplementedException();
-    public void TriggerIngameDiscovery(object sender, string errorCode, string text) => throw new NotImplementedException();
-    public void TriggerIngameError(object sender, string errorCode, string text) => throw new NotImplementedException();
 }
 
 public partial class GameGui : IGuiAPI
 {
     public IconUtil Icons { get; } = new();
-    public void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, int posx, int posy, int width, int height, int color) => throw new NotImplementedException();
 }
 
 // Every file under each root's <domain>/ folder, keyed domain:relative/path; a later root wins.

@@ -79,8 +79,6 @@ public partial class GameNetwork : IServerNetworkAPI, IClientNetworkAPI
     public INetworkChannel RegisterChannel(string channelName) => Channels[channelName] = new GameChannel(this, channelName);
     IServerNetworkChannel IServerNetworkAPI.GetChannel(string channelName) => Channels.GetValueOrDefault(channelName);
     IClientNetworkChannel IClientNetworkAPI.GetChannel(string channelName) => Channels.GetValueOrDefault(channelName);
-    public void SendPacketClient(object packetClient) => throw new NotImplementedException();
-    public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null) => throw new NotImplementedException();
 }
 
 public partial class GameChannel : IServerNetworkChannel, IClientNetworkChannel

@@ -30,10 +30,6 @@ public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor
     public Block GetBlock(AssetLocation blockCode) => Blocks.FirstOrDefault(b => b.Code.Equals(blockCode));
     public Item GetItem(AssetLocation itemCode) => Items.FirstOrDefault(i => i != null && i.Code.Equals(itemCode));
 
-    public IBlockAccessor BlockAccessor => throw new NotImplementedException();
-    public ILandClaimAPI Claims => throw new NotImplementedException();
-    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32)
-        => throw new NotImplementedException();
 }
 
 public partial class GamePlayer : IServerPlayer, IClientPlayer, IPlayerInventoryManager, IWorldPlayerData
@@ -63,7 +59,6 @@ public partial class GamePlayer : IServerPlayer, IClientPlayer, IPlayerInventory
     public bool HasPrivilege(string privilegeCode) => Privileges.Contains(privilegeCode);
     public ItemSlot ActiveHotbarSlot => Inventories["hotbar"][ActiveSlot];
     public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
-    public void SendIngameError(string code, string message) => throw new NotImplementedException();
 }
 
 public partial class GameHotbar : InventoryBasePlayer

@@ -4,7 +4,8 @@
  * then the mod's, which win on a clash), loads every domain's lang/en.json, and per side creates the
  * mod's ModSystems, runs Start and AssetsLoaded, loads the block and item types, then
  * StartServerSide or StartClientSide; the server then fires SaveGameLoaded. Tick advances the clock,
- * Join brings a player in, Save writes the save game, Dispose disposes the systems.
+ * Join brings a player in, Save writes the save game, Dispose unloads each side's blocks and items,
+ * then disposes the systems.
  */
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,8 @@ public partial class StandInGame : IDisposable
                 {
                     b.EntityClass = (string)json["entityClass"];
                     if ((bool?)json["sideSolid"] == true) Array.Fill(b.SideSolid, true);
+                    b.Replaceable = (int?)json["replaceable"] ?? 0;
+                    b.Liquid = (bool?)json["liquid"] == true;
                 }
                 if (c is Item item && json["textures"] is JToken tex) item.Textures = tex.ToObject<Dictionary<string, CompositeTexture>>();
                 into.Add(c);
@@ -107,12 +110,14 @@ public partial class StandInGame : IDisposable
     }
 
     // Runs every due tick listener and delayed callback of both sides, then their queued main-thread
-    // tasks; a listener runs at most once per call, with dt the seconds since its last run.
+    // tasks, then the client's tesselation; a listener runs at most once per call, with dt the seconds
+    // since its last run.
     public void Tick(int ms)
     {
         ElapsedMilliseconds += ms;
         Server.Event.Tick();
         Client.Event.Tick();
+        Client.TesselateDirty();
     }
 
     public GamePlayer Join(string uid, string name, bool admin = false)
@@ -123,6 +128,7 @@ public partial class StandInGame : IDisposable
         Client.World.Players.Add(own);
         Client.World.Player ??= own;
         SaveGame.LastKnownNames[uid] = name;
+        JoinCharacter(player, own);
         Server.Event.FirePlayerJoin(player);
         return player;
     }
@@ -135,6 +141,8 @@ public partial class StandInGame : IDisposable
 
     public void Dispose()
     {
+        foreach (var api in new GameApi[] { Client, Server }.Where(a => a != null))
+            foreach (var c in api.World.Blocks.Concat<CollectibleObject>(api.World.Items).Where(c => c != null)) c.OnUnloaded(api);
         foreach (var s in (Client?.Systems ?? new()).Concat(Server?.Systems ?? new())) s.Dispose();
     }
 }

@@ -1,0 +1,216 @@
+/*
+ * The stand-in game (not the real game): the blocks of a world. Each side's GameBlockAccessor keeps
+ * block ids and block entities in chunks of 32 cubed; a chunk is loaded (air where nothing was set)
+ * until UnloadChunk. SetBlock replaces the cell's block entity (made from the block's EntityClass
+ * and Initialized), mirrors a server change to the client world and tells the six neighbours; a
+ * server entity's MarkDirty sends its tree to the client's entity. BreakBlock keeps what the block
+ * drops. Also the host's calls for a player's placing, breaking and picking, the land claims
+ * (shared by both sides, none at first), the sounds played and the client's in-game notices.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace StandIn;
+
+public partial class GameChunk : IWorldChunk
+{
+    public readonly Dictionary<BlockPos, int> Blocks = new();
+    public readonly Dictionary<BlockPos, BlockEntity> Entities = new();
+}
+
+public partial class GameBlockAccessor : IBlockAccessor
+{
+    readonly GameWorld world;
+    readonly Dictionary<(int, int, int), GameChunk> chunks = new();
+    readonly HashSet<(int, int, int)> unloaded = new();
+    // What broken blocks dropped, and where; the cells the client was asked to redraw.
+    public readonly List<(ItemStack Stack, BlockPos Pos)> Dropped = new();
+    public readonly HashSet<BlockPos> DirtyBlocks = new();
+
+    public GameBlockAccessor(GameWorld world) { this.world = world; }
+
+    static (int, int, int) Key(BlockPos p) => (p.X >> 5, p.Y >> 5, p.Z >> 5);
+
+    GameChunk Chunk(BlockPos pos)
+    {
+        var key = Key(pos);
+        if (unloaded.Contains(key)) return null;
+        return chunks.TryGetValue(key, out var c) ? c : chunks[key] = new GameChunk();
+    }
+
+    public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => Chunk(pos);
+    public Block GetBlock(BlockPos pos) => world.Blocks[Chunk(pos)?.Blocks.GetValueOrDefault(pos) ?? 0];
+    public BlockEntity GetBlockEntity(BlockPos position) => Chunk(position)?.Entities.GetValueOrDefault(position);
+    public void MarkBlockDirty(BlockPos pos) => DirtyBlocks.Add(pos.Copy());
+
+    public void SetBlock(int blockId, BlockPos pos)
+    {
+        var chunk = Chunk(pos);
+        if (chunk == null || chunk.Blocks.GetValueOrDefault(pos) == blockId) return;
+        pos = pos.Copy();
+        var block = world.Blocks[blockId];
+        if (blockId == 0) chunk.Blocks.Remove(pos); else chunk.Blocks[pos] = blockId;
+        if (chunk.Entities.Remove(pos, out var old)) old.OnBlockRemoved();
+        if (block.EntityClass != null && world.Api.BlockEntityClasses.TryGetValue(block.EntityClass, out var type))
+        {
+            var be = (BlockEntity)Activator.CreateInstance(type);
+            be.Pos = pos; be.Block = block;
+            chunk.Entities[pos] = be;
+            be.Initialize(world.Api);
+        }
+        if (world.Side == EnumAppSide.Server) world.Api.Game.Client?.World.BlockAccessor.SetBlock(blockId, pos);
+        foreach (var face in BlockFacing.ALLFACES)
+        {
+            var n = pos.AddCopy(face);
+            if (Chunk(n) != null) GetBlock(n).OnNeighbourBlockChange(world, n, pos);
+        }
+    }
+
+    // The drops are asked for while the block and its entity are still there.
+    public void BreakBlock(BlockPos pos, IPlayer byPlayer)
+    {
+        var block = GetBlock(pos);
+        if (block.Id == 0) return;
+        var drops = block.GetDrops(world, pos, byPlayer) ?? Array.Empty<ItemStack>();
+        GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
+        SetBlock(0, pos);
+        foreach (var stack in drops.Where(s => s != null)) Dropped.Add((stack, pos.Copy()));
+    }
+
+    // A server entity's state reaches the client's entity of the same class at the same place.
+    internal void EntityDirty(BlockEntity be, bool redrawOnClient)
+    {
+        var client = world.Side == EnumAppSide.Server ? world.Api.Game.Client?.World : world;
+        var mirror = client?.BlockAccessor.GetBlockEntity(be.Pos);
+        if (mirror == null || mirror.GetType() != be.GetType()) return;
+        if (mirror != be)
+        {
+            var tree = new TreeAttribute();
+            be.ToTreeAttributes(tree);
+            mirror.FromTreeAttributes(TreeAttribute.CreateFromBytes(tree.ToBytes()), client);
+        }
+        if (redrawOnClient) client.BlockAccessor.MarkBlockDirty(be.Pos);
+    }
+
+    // The chunk's entities are unloaded; its blocks read as air and its chunk as null from then on.
+    public void UnloadChunk(BlockPos pos)
+    {
+        unloaded.Add(Key(pos));
+        if (chunks.Remove(Key(pos), out var c)) foreach (var be in c.Entities.Values) be.OnBlockUnloaded();
+    }
+
+}
+
+public partial class GameWorld
+{
+    GameBlockAccessor blockAccessor;
+    public readonly List<(AssetLocation Location, Vec3d Pos)> Sounds = new();
+
+    public GameBlockAccessor BlockAccessor => blockAccessor ??= new GameBlockAccessor(this);
+    IBlockAccessor IWorldAccessor.BlockAccessor => BlockAccessor;
+    public ILandClaimAPI Claims => Api.Game.Claims;
+
+    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32)
+        => Sounds.Add((location, new Vec3d(posx, posy, posz)));
+}
+
+// An owner's cuboid (both corners inclusive): only the owner may build, break or use in it.
+public record GameClaim(string OwnerUID, BlockPos Min, BlockPos Max)
+{
+    public bool Contains(BlockPos p) => p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
+}
+
+public partial class GameClaims : ILandClaimAPI
+{
+    public readonly List<GameClaim> All = new();
+
+    public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag)
+        => !All.Any(c => c.Contains(pos) && c.OwnerUID != player?.PlayerUID);
+}
+
+public partial class ClientApi
+{
+    // What LHNotice.Show and the server's SendIngameError put on the screen, in order.
+    public readonly List<(string Code, string Text)> Notices = new();
+    public void TriggerIngameError(object sender, string errorCode, string text) => Notices.Add((errorCode, text));
+}
+
+public partial class GamePlayer
+{
+    // Shown on the game's client when it is this player's; another player's waits in the Inbox.
+    public void SendIngameError(string code, string message)
+    {
+        var client = ((GameWorld)Entity.World).Api.Game.Client;
+        if (client?.World.Player?.PlayerUID == PlayerUID) client.TriggerIngameError(null, code, message);
+        else Inbox.Add((code, message));
+    }
+}
+
+public partial class GameEvents
+{
+    internal void FireDidBreakBlock(IServerPlayer byPlayer, int oldBlockId, BlockSelection blockSel) => DidBreakBlock?.Invoke(byPlayer, oldBlockId, blockSel);
+}
+
+public partial class StandInGame
+{
+    public readonly GameClaims Claims = new();
+
+    // A right click with the active hotbar slot's block, aiming at blockSel's face: the block goes
+    // into the aimed cell when that is replaceable, else into the cell in front of the face. The
+    // player's own client tries first with its copy of the stack and the player's place; then the
+    // server places, and takes the item outside creative mode.
+    public bool PlaceBlock(GamePlayer player, BlockSelection blockSel)
+    {
+        var slot = player.ActiveHotbarSlot;
+        if (slot.Itemstack?.Block is not Block block) return false;
+        var sel = blockSel.Clone();
+        if (Server.World.BlockAccessor.GetBlock(sel.Position).Replaceable < 6000) sel.Position = sel.Position.AddCopy(sel.Face);
+        string failureCode = null;
+        var own = Client.World.Player;
+        if (own?.PlayerUID == player.PlayerUID)
+        {
+            var pos = player.Entity.Pos;
+            own.Entity.Pos = new EntityPos { X = pos.X, Y = pos.Y, Z = pos.Z, Dimension = pos.Dimension };
+            var mine = Client.World.Blocks[block.Id];
+            var copy = new ItemStack(mine, slot.Itemstack.StackSize) { Attributes = slot.Itemstack.Attributes.Clone() };
+            if (!mine.TryPlaceBlock(Client.World, own, copy, sel.Clone(), ref failureCode)) return false;
+        }
+        if (!block.TryPlaceBlock(Server.World, player, slot.Itemstack, sel, ref failureCode)) return false;
+        if (player.CurrentGameMode != EnumGameMode.Creative) { slot.TakeOut(1); slot.MarkDirty(); }
+        return true;
+    }
+
+    // A player's break, refused in another's claim; the player's own client breaks its copy first.
+    // DidBreakBlock follows the server's break.
+    public bool BreakBlock(GamePlayer player, BlockPos pos)
+    {
+        var ba = Server.World.BlockAccessor;
+        int oldId = ba.GetBlock(pos).Id;
+        if (oldId == 0 || !Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak)) return false;
+        if (Client.World.Player?.PlayerUID == player.PlayerUID) Client.World.BlockAccessor.BreakBlock(pos, Client.World.Player);
+        ba.BreakBlock(pos, player);
+        Server.Event.FireDidBreakBlock(player, oldId, new BlockSelection { Position = pos.Copy() });
+        return true;
+    }
+
+    // A creative player's pick puts the block's stack in hand.
+    public ItemStack PickBlock(GamePlayer player, BlockPos pos)
+    {
+        var stack = Server.World.BlockAccessor.GetBlock(pos).OnPickBlock(Server.World, pos);
+        if (player.CurrentGameMode == EnumGameMode.Creative) player.ActiveHotbarSlot.Itemstack = stack;
+        return stack;
+    }
+
+    // The player went away: both sides unload the chunk holding pos.
+    public void UnloadChunk(BlockPos pos)
+    {
+        Server.World.BlockAccessor.UnloadChunk(pos);
+        Client.World.BlockAccessor.UnloadChunk(pos);
+    }
+}

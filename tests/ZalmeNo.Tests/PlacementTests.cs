@@ -1,0 +1,187 @@
+/*
+ * Banner blocks in the world, through the stand-in game's player calls: placing (side, support,
+ * refusals with their notice, pole rows), losing support, drops and picks that keep the design,
+ * the info texts, and the boxes; then the support rules' branches.
+ */
+using System;
+using System.Linq;
+using System.Text;
+using StandIn;
+using SyriRex;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace ZalmeNo.Tests;
+
+public class PlacementTests : IDisposable
+{
+    readonly StandInGame game = TestGame.Boot();
+    readonly GamePlayer ann;
+    static readonly BlockPos Wall = new(0, 1, 0);
+
+    public PlacementTests()
+    {
+        ann = game.Join("uid-ann", "Ann");
+        ann.Entity.Pos.X = 5.5; ann.Entity.Pos.Y = 1; ann.Entity.Pos.Z = 0.5;    // east of the wall
+        Set("game:stone", Wall);
+    }
+
+    public void Dispose() => game.Dispose();
+
+    GameBlockAccessor Server => game.Server.World.BlockAccessor;
+    GameBlockAccessor Client => game.Client.World.BlockAccessor;
+    Block Code(string code) => game.Server.World.GetBlock(new AssetLocation(code));
+    void Set(string code, BlockPos pos) => Server.SetBlock(Code(code).Id, pos);
+
+    static BannerDesign Lion()
+    {
+        var d = new BannerDesign();
+        d.Color[0] = "blue"; d.Pattern[2] = "lion"; d.Color[2] = "gold";
+        return d;
+    }
+
+    void Hold(string code, BannerDesign design = null)
+    {
+        var stack = new ItemStack(Code(code));
+        design?.ToStack(stack);
+        ann.ActiveHotbarSlot.Itemstack = stack;
+    }
+
+    bool Place(string code, BlockPos at, BlockFacing face, BannerDesign design = null)
+    {
+        Hold(code, design);
+        return game.PlaceBlock(ann, new BlockSelection { Position = at, Face = face });
+    }
+
+    // The client's copy of the placed entity has the server's design.
+    void AssertPlaced(BlockPos at, string code, BannerDesign design)
+    {
+        Assert.Equal(code, Server.GetBlock(at).Code.ToString());
+        Assert.Equal(code, Client.GetBlock(at).Code.ToString());
+        Assert.Equal(design.Key, ((BEBanner)Server.GetBlockEntity(at)).Design.Key);
+        Assert.Equal(design.Key, ((BEBanner)Client.GetBlockEntity(at)).Design.Key);
+    }
+
+    [Fact]
+    public void WallBannerMountsOnTheClickedFaceAndTakesTheDesign()
+    {
+        Assert.True(Place("zalmeno:banner-north", Wall, BlockFacing.NORTH, Lion()));
+        AssertPlaced(Wall.AddCopy(BlockFacing.NORTH), "zalmeno:banner-south", Lion());   // its wall lies south
+        Assert.True(ann.ActiveHotbarSlot.Empty);
+    }
+
+    // Clicking the wall's top or its east face; nothing is placed and the client shows why.
+    [Theory]
+    [InlineData("zalmeno:shield-north", "up", "needwall", "zalmeno:place-needwall")]
+    [InlineData("zalmeno:banner-north", "up", "needsupport", "zalmeno:place-needsupport-wall")]
+    [InlineData("zalmeno:ceilingbanner-north", "up", "needsupport", "zalmeno:place-needsupport-wall")]
+    [InlineData("zalmeno:standard-north", "east", "needsupport", "zalmeno:place-needsupport-pole")]
+    public void PlacingWithoutSupportIsRefusedWithANotice(string code, string face, string notice, string langKey)
+    {
+        Assert.False(Place(code, Wall, BlockFacing.FromCode(face), Lion()));
+        Assert.Equal((notice, Lang.Get(langKey)), game.Client.Notices.Single());
+        Assert.Equal(0, Server.GetBlock(Wall.AddCopy(BlockFacing.FromCode(face))).Id);
+        Assert.Equal(0, Client.GetBlock(Wall.AddCopy(BlockFacing.FromCode(face))).Id);
+        Assert.False(ann.ActiveHotbarSlot.Empty);
+    }
+
+    // Each banner rests on the wall block: a wall banner on its east face, a ceiling banner under
+    // it, poles on top (one with its controller row 2 rows up). Free-standing ones face Ann (east).
+    [Theory]
+    [InlineData("banner", -1, "east")]
+    [InlineData("ceilingbanner", -1, "down")]
+    [InlineData("standard", 0, "up")]
+    [InlineData("standard", 2, "up")]
+    public void BreakingTheSupportDropsTheBannerWithItsDesign(string type, int controllerRow, string face)
+    {
+        if (controllerRow >= 0)
+            foreach (var world in new[] { game.Server.World, game.Client.World })
+                ((BlockBanner)world.GetBlock(new AssetLocation("zalmeno:" + type + "-north"))).Format.Cy = controllerRow;
+        var at = Wall.AddCopy(BlockFacing.FromCode(face)).UpCopy(Math.Max(0, controllerRow));
+        Assert.True(Place("zalmeno:" + type + "-north", Wall, BlockFacing.FromCode(face), Lion()));
+        AssertPlaced(at, "zalmeno:" + type + "-west", Lion());
+
+        Assert.True(game.BreakBlock(ann, Wall));
+        Assert.Equal(0, Server.GetBlock(at).Id);
+        Assert.Null(Client.GetBlockEntity(at));
+        var drop = Assert.Single(Server.Dropped, d => d.Stack.Block is BlockBanner).Stack;
+        Assert.Equal("zalmeno:" + type + "-north", drop.Block.Code.ToString());
+        Assert.Equal(Lion().Key, BannerDesign.FromStack(drop).Key);
+    }
+
+    [Fact]
+    public void PickedStandardAndItsInfoKeepTheDesignAndArms()
+    {
+        var d = Lion();
+        d.Finial = "ball";
+        Hold("zalmeno:standard-north", d);
+        Assert.Equal(EnumCommandStatus.Success, game.RunCommand(ann, "/arms register Blue Lion").Status);
+        Assert.True(game.PlaceBlock(ann, new BlockSelection { Position = Wall, Face = BlockFacing.UP }));
+        var at = Wall.UpCopy();
+
+        ann.CurrentGameMode = EnumGameMode.Creative;
+        var picked = game.PickBlock(ann, at);
+        Assert.Same(picked, ann.ActiveHotbarSlot.Itemstack);
+        Assert.Equal("zalmeno:standard-north", picked.Block.Code.ToString());
+        Assert.Equal(d.Key, BannerDesign.FromStack(picked).Key);
+
+        var lines = new[] { Lang.Get("zalmeno:arms-of", "Blue Lion", "Ann"), d.Blazon(),
+            Lang.Get("zalmeno:info-cut", Lang.Get("zalmeno:field-straight")), Lang.Get("zalmeno:info-finial", Lang.Get("zalmeno:finial-ball")) };
+        var placed = Client.GetBlock(at).GetPlacedBlockInfo(game.Client.World, at, game.Client.World.Player);
+        Assert.Equal(lines, placed.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        var held = new StringBuilder();
+        var clientStack = new ItemStack(game.Client.World.Blocks[picked.Block.Id]) { Attributes = picked.Attributes.Clone() };
+        clientStack.Collectible.GetHeldItemInfo(new ItemSlot(null) { Itemstack = clientStack }, held, game.Client.World, false);
+        Assert.Equal(placed, held.ToString());
+    }
+
+    static void AssertBox(float[] want, Cuboidf box) => Assert.Equal(want, new[] { box.X1, box.Y1, box.Z1, box.X2, box.Y2, box.Z2 });
+
+    // The west-side banner hangs against the cell's west edge; its cloth reaches two cells down.
+    [Fact]
+    public void BoxesTurnWithTheSideAndShiftWithTheMultiblockOffset()
+    {
+        Assert.True(Place("zalmeno:banner-north", Wall, BlockFacing.EAST));
+        var at = Wall.AddCopy(BlockFacing.EAST);
+        var banner = (BlockBanner)Server.GetBlock(at);
+        AssertBox(new[] { 0, 0, 0, 0.24f, 1, 1 }, Assert.Single(banner.GetSelectionBoxes(Server, at)));
+        AssertBox(new[] { 0, 0.855f, 0, 0.24f, 1, 1 }, Assert.Single(banner.MBGetSelectionBoxes(Server, at, new Vec3i(0, 2, 0))));
+        AssertBox(new[] { 0.3f, 0, 0.3f, 0.7f, 1, 0.7f }, Assert.Single(banner.MBGetSelectionBoxes(Server, at, new Vec3i(0, 3, 0))));
+        Assert.Empty(banner.GetCollisionBoxes(Server, at));
+
+        var pole = (BlockBanner)Code("zalmeno:standard-east");
+        AssertBox(new[] { 0.4375f, 0, 0.4375f, 0.5625f, 1, 0.5625f }, Assert.Single(pole.GetParticleCollisionBoxes(Server, at)));
+        AssertBox(new[] { 0.4375f, 0, 0.4375f, 0.5625f, 0.875f, 0.5625f }, Assert.Single(pole.MBGetCollisionBoxes(Server, at, new Vec3i(0, -2, 0))));
+    }
+
+    // A banner west of the wall (at 1,1,0) when the wall turns into another block: lenient
+    // walls take any real block, a span only a solid face, and no wall takes a liquid or a
+    // replaceable block; a block above holds a banner but not a shield.
+    [Theory]
+    [InlineData("banner", "zalmeno:dyetable", false, true)]
+    [InlineData("streetbanner", "zalmeno:dyetable", false, false)]
+    [InlineData("banner", "game:water", false, false)]
+    [InlineData("banner", "game:tallgrass", false, false)]
+    [InlineData("banner", "game:air", true, true)]
+    [InlineData("shield", "game:air", true, false)]
+    public void SupportRulesWhenTheWallChanges(string type, string wallBecomes, bool stoneAbove, bool stays)
+    {
+        var at = Wall.AddCopy(BlockFacing.EAST);
+        Set("zalmeno:" + type + "-west", at);
+        if (stoneAbove) Set("game:stone", at.UpCopy());
+        Set(wallBecomes, Wall);
+        Assert.Equal(stays, Server.GetBlock(at).Id != 0);
+        Assert.Equal(stays, Client.GetBlock(at).Id != 0);
+    }
+
+    // The cell under the pole's foot is in an unloaded chunk: that counts as support.
+    [Fact]
+    public void AnUnloadedChunkHoldsAPole()
+    {
+        game.UnloadChunk(new BlockPos(0, 31, 0));
+        Assert.True(Place("zalmeno:standard-north", new BlockPos(0, 32, 0), BlockFacing.UP));
+        Assert.IsType<BlockBanner>(Server.GetBlock(new BlockPos(0, 32, 0)));
+    }
+}
