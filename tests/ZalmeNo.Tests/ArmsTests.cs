@@ -9,18 +9,12 @@ using SyriRex;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
 public class ArmsTests
 {
-    static BannerDesign Lion(string field)
-    {
-        var d = new BannerDesign();
-        d.Color[0] = field; d.Pattern[BannerDesign.Charge] = "lion"; d.Color[BannerDesign.Charge] = "gold";
-        return d;
-    }
-
     static ItemStack Banner(StandInGame game, BannerDesign d)
     {
         var stack = new ItemStack(game.Server.World.GetBlock(new AssetLocation("zalmeno:banner-north")));

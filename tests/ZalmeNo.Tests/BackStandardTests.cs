@@ -13,6 +13,7 @@ using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.Common;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
@@ -79,13 +80,6 @@ public class BackStandardTests
         using var ctx = new Cairo.Context(surface);
         game.Client.Gui.Icons.CustomIcons[grid.Key](ctx, 3, 3, 48, 48, new[] { 1.0, 1, 1, 1 });
         Assert.Equal((new AssetLocation("zalmeno:textures/icons/backstandard.svg"), 3, 3, 48, 48, -1), Assert.Single(game.Client.Gui.DrawnSvgs));
-    }
-
-    static BannerDesign Lion(string field)
-    {
-        var d = new BannerDesign();
-        d.Color[0] = field; d.Pattern[BannerDesign.Charge] = "lion"; d.Color[BannerDesign.Charge] = "gold";
-        return d;
     }
 
     static ItemStack Standard(StandInGame game, BannerDesign d)

@@ -12,6 +12,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
@@ -34,13 +35,6 @@ public class PlacementTests : IDisposable
     GameBlockAccessor Client => game.Client.World.BlockAccessor;
     Block Code(string code) => game.Server.World.GetBlock(new AssetLocation(code));
     void Set(string code, BlockPos pos) => Server.SetBlock(Code(code).Id, pos);
-
-    static BannerDesign Lion()
-    {
-        var d = new BannerDesign();
-        d.Color[0] = "blue"; d.Pattern[2] = "lion"; d.Color[2] = "gold";
-        return d;
-    }
 
     void Hold(string code, BannerDesign design = null)
     {

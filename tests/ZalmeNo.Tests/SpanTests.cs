@@ -13,6 +13,7 @@ using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
@@ -39,13 +40,6 @@ public class SpanTests : IDisposable
     Block Code(string code) => game.Server.World.GetBlock(new AssetLocation(code));
     void Set(string code, BlockPos pos) => Server.SetBlock(Code(code).Id, pos);
     ITreeAttribute Anchor => ann.ActiveHotbarSlot.Itemstack?.Attributes.GetTreeAttribute(BlockStreetBanner.AnchorKey);
-
-    static BannerDesign Lion()
-    {
-        var d = new BannerDesign();
-        d.Color[0] = "blue"; d.Pattern[2] = "lion"; d.Color[2] = "gold";
-        return d;
-    }
 
     bool Click(BlockPos at, BlockFacing face, bool shift = false)
         => game.UseHeld(ann, new BlockSelection { Position = at, Face = face }, shift);

@@ -120,6 +120,7 @@ public class TableTests
         Place(game, ann);
         var dlg = Fill(game, ann, Banner(game, null), Bucket(game, "red", 100), Stack(game, "game:pigment-gold", 3));
         Assert.True(Shows(dlg, Lang.Get("zalmeno:status-nochange")));
+        Assert.True(Shows(dlg, Lang.Get("zalmeno:block-banner")));
         game.Hold(ann, Banner(game, null));
         Assert.Equal(0, game.MoveToBlock(ann, At, 1, 1));   // no banner in the palette,
         game.Hold(ann, Bucket(game, "blue", 100));

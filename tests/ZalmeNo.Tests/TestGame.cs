@@ -1,6 +1,6 @@
 /*
  * Boots the stand-in game with the real mod and its assets from the test output, into a fresh
- * temporary data folder (or a given one, to boot again on the same save).
+ * temporary data folder (or a given one, to boot again on the same save); and the arms most tests carry.
  */
 using System;
 using System.IO;
@@ -17,5 +17,13 @@ static class TestGame
             dataFolder ?? Path.Combine(Path.GetTempPath(), "zalmeno-tests", Guid.NewGuid().ToString("N")));
         game.Boot();
         return game;
+    }
+
+    // Arms: a gold lion on the given field.
+    public static BannerDesign Lion(string field = "blue")
+    {
+        var d = new BannerDesign();
+        d.Color[0] = field; d.Pattern[BannerDesign.Charge] = "lion"; d.Color[BannerDesign.Charge] = "gold";
+        return d;
     }
 }

@@ -42,7 +42,12 @@ namespace Vintagestory.API.Common
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
         public virtual void OnUnloaded(ICoreAPI api) { }
-        public virtual string GetHeldItemName(ItemStack itemStack) => Lang.Get(Code?.Domain + ":" + (this is Block ? "block-" : "item-") + Code?.Path);
+        // The name is looked up for the whole code, then for the code without its variant values.
+        public virtual string GetHeldItemName(ItemStack itemStack)
+        {
+            string key = Code?.Domain + ":" + (this is Block ? "block-" : "item-") + Code?.Path, tail = Variant.Count == 0 ? "" : "-" + string.Join("-", Variant.Values);
+            return Lang.GetIfExists(key) ?? Lang.Get(key.EndsWith(tail) ? key[..^tail.Length] : key);
+        }
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
