@@ -19,7 +19,7 @@ public abstract class LhBlockDialog : GuiDialog
 
     public InventoryBase Inventory { get; }
     public BlockPos BlockEntityPos { get; }
-    public override bool IsDuplicate { get; }
+    public bool IsDuplicate { get; }
     /* The tree shown while open: the title over the body. */
     public Widget? Content { get; private set; }
 
@@ -35,7 +35,6 @@ public abstract class LhBlockDialog : GuiDialog
     public abstract string DialogCode { get; }
     protected abstract string Title { get; }
     protected abstract Widget Body();
-    public override string ToggleKeyCombinationCode => null;
 
     public override void OnGuiOpened()
     {

@@ -76,25 +76,17 @@ public static class Looks
 /* A w × h panel in the look, holding the child. */
 public class Surface : Widget
 {
-    public readonly Look Look;
-
-    public Surface(Look look, Widget? child, float w, float h) : base(new SizedBox(w, h, child)) { Look = look; }
+    public Surface(Look look, Widget? child, float w, float h) : base(new SizedBox(w, h, child)) { }
 }
 
 /* A button: a GestureDetector over a Container; a tap on a disabled one does nothing. Its tip
  * explains why when it is disabled and a reason is given. */
 public class Plate : Widget
 {
-    public readonly string Label;
-    public readonly bool Enabled;
-
     public Plate(string label, Action onTap, bool enabled = true, string? reason = null, string? tip = null,
         float width = 0, float height = 28, float fontSize = 15, bool caps = true, Col? color = null, bool flat = false)
         : base(W.Tip(new GestureDetector(Face(caps ? label.ToUpperInvariant() : label, enabled, width, height, fontSize, color, flat),
-            _ => { if (enabled) onTap(); }), enabled ? tip : reason ?? tip))
-    {
-        Label = label; Enabled = enabled;
-    }
+            _ => { if (enabled) onTap(); }), enabled ? tip : reason ?? tip)) { }
 
     internal static Widget Face(string label, bool enabled, float width, float height, float fontSize, Col? color, bool flat) =>
         new SizedBox(width > 0 ? width : null, height, new Container(flat ? null : new BoxStyle { Color = Looks.Well.Fill },
@@ -104,29 +96,16 @@ public class Plate : Widget
 /* A button that confirms by being held: the action runs once a press lasts holdMs. */
 public class HoldPlate : Widget
 {
-    public readonly string Label;
-    public readonly bool Enabled;
-    public readonly int HoldMs;
-
-    public HoldPlate(string label, Action onHeld, bool enabled, string? reason, string? tip, float width = 200, int holdMs = 900)
+    public HoldPlate(string label, Action onHeld, bool enabled, string? reason, string? tip, float width, int holdMs)
         : base(W.Tip(new GestureDetector(Plate.Face(label.ToUpperInvariant(), enabled, width, 28, 15, null, false), null,
-            ms => { if (enabled && ms >= holdMs) onHeld(); }), enabled ? tip : reason ?? tip))
-    {
-        Label = label; Enabled = enabled; HoldMs = holdMs;
-    }
+            ms => { if (enabled && ms >= holdMs) onHeld(); }), enabled ? tip : reason ?? tip)) { }
 }
 
 public class LeatherTab : Widget
 {
-    public readonly string Label;
-    public readonly bool Active;
-
     public LeatherTab(string label, bool active, Action onTap)
         : base(new GestureDetector(new Container(new BoxStyle { Color = active ? Looks.Selected.Fill : Looks.Well.Fill },
-            W.Txt(label, T.Body(15f, active ? Pal.Parchment : Pal.ParchmentDim)), EdgeInsets.Symmetric(4, 12)), _ => onTap()))
-    {
-        Label = label; Active = active;
-    }
+            W.Txt(label, T.Body(15f, active ? Pal.Parchment : Pal.ParchmentDim)), EdgeInsets.Symmetric(4, 12)), _ => onTap())) { }
 }
 
 /* A width × height well whose content scrolls up and down. */
@@ -154,7 +133,7 @@ public class Live : Widget
     string? lastKey;
     public readonly int IntervalMs;
 
-    public Live(Func<Widget> build, int intervalMs, Poke? poke, Func<string>? key = null)
+    public Live(Func<Widget> build, int intervalMs, Poke? poke, Func<string>? key)
     {
         this.build = build; this.key = key; IntervalMs = intervalMs;
         Refresh();

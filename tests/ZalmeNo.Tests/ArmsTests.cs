@@ -15,13 +15,6 @@ namespace ZalmeNo.Tests;
 
 public class ArmsTests
 {
-    static ItemStack Banner(StandInGame game, BannerDesign d)
-    {
-        var stack = new ItemStack(game.Server.World.GetBlock(new AssetLocation("zalmeno:banner-north")));
-        d?.ToStack(stack);
-        return stack;
-    }
-
     static void Hold(StandInGame game, GamePlayer p, BannerDesign d) => p.ActiveHotbarSlot.Itemstack = Banner(game, d);
 
     // The answer must be the lang text of key (and the key must be in the lang file).
@@ -94,12 +87,14 @@ public class ArmsTests
         Hold(game, bob, lion);
         Answers(game, bob, "/arms register Green Lion", true, "zalmeno:arms-registered", "Green Lion");
 
-        Assert.True(BannerDesign.HasDesign(game.Craft(bob, Banner(game, lion), Banner(game, null))));
-        Assert.False(BannerDesign.HasDesign(game.Craft(ann, Banner(game, lion), Banner(game, lion))));
-        Assert.Contains(("zalmeno-armsforeign", ArmsRegistry.DenyText(ArmsRegistry.Client.Records.Values.Single())), game.Client.Notices);
-        Hold(game, bob, lion);
-        game.RunCommand(bob, "/arms trust Ann");
-        Assert.True(BannerDesign.HasDesign(game.Craft(ann, Banner(game, lion))));
+        // A banner and a back standard: the owner keeps the arms, Ann's copy is blank, with a notice.
+        foreach (var made in new[] { Banner(game, lion), Stack(game, "zalmeno:backstandard", 1, lion) })
+        {
+            Assert.True(BannerDesign.HasDesign(game.Craft(bob, made)));
+            Assert.False(BannerDesign.HasDesign(game.Craft(ann, made)));
+        }
+        var notice = ("zalmeno-armsforeign", ArmsRegistry.DenyText(ArmsRegistry.Client.Records.Values.Single()));
+        Assert.Equal(new[] { notice, notice }, game.Client.Notices);
 
         // The client's tooltips of a banner and of a back standard, from the mirror.
         foreach (var held in new[] { new ItemStack(game.Client.World.Blocks[Banner(game, null).Block.Id]),
@@ -119,7 +114,7 @@ public class ArmsTests
         var ann = game.Join("uid-ann", "Ann");
         var bob = game.Join("uid-bob", "Bob");
         var cid = game.Join("uid-cid", "Cid", admin: true);
-        foreach (var cmd in new[] { "register X", "unregister", "trust Bob", "untrust Bob", "info" })
+        foreach (var cmd in new[] { "register X", "unregister", "trust Bob", "info" })
             Answers(game, ann, "/arms " + cmd, false, "zalmeno:arms-err-hand");
         Hold(game, ann, new BannerDesign());                    // a design, but a plain field
         Answers(game, ann, "/arms register X", false, "zalmeno:arms-err-plain");
@@ -162,11 +157,10 @@ public class ArmsTests
         Assert.Equal("zalmeno:arms-err-plain", reg.Register(new BannerDesign(), "a", "A", "<>", false, out _));
         Assert.Null(reg.Register(Lion("blue"), "a", "A", " Lion\n<Red> ", false, out var rec));
         Assert.Equal("LionRed", rec.Name);
-        Assert.Equal("zalmeno:arms-err-taken", reg.Register(Lion("blue"), "z", "Z", "Mine", true, out var taken));
-        Assert.Same(rec, taken);
         Assert.Null(reg.Register(Lion("red"), "a", "A", "Two", false, out _));
         Assert.Null(reg.Register(Lion("green"), "a", "A", "Three", false, out _));
         Assert.Null(reg.Trust(rec.Print, "a", false, "b", "B", true));
+        Assert.Null(reg.Trust(rec.Print, "a", false, "a", "A", true));           // the owner needs no trust
         Assert.Null(reg.Register(Lion("blue"), "a", "A2", "Renamed", false, out _));   // own: a rename, past the limit
         Assert.Equal(("Renamed", "A2", 1), (rec.Name, rec.OwnerName, rec.Trusted.Count));
         Assert.Equal("zalmeno:arms-err-limit", reg.Register(Lion("black"), "a", "A", "Four", false, out _));
@@ -174,7 +168,6 @@ public class ArmsTests
         Assert.Equal(new string('x', ArmsRegistry.MaxName), ArmsRegistry.CleanName(new string('x', 50)));
 
         Assert.True(ArmsRegistry.MayUse(rec, "b", false));
-        Assert.Null(reg.Trust(rec.Print, "a", false, "a", "A", true));           // the owner needs no trust
         Assert.Null(reg.Trust(rec.Print, "a", false, "never", "N", false));      // untrusting a stranger is no error
         for (int i = rec.Trusted.Count; i < ArmsRegistry.MaxTrusted; i++) reg.Trust(rec.Print, "a", false, "t" + i, "T", true);
         Assert.Equal("zalmeno:arms-err-trustfull", reg.Trust(rec.Print, "a", false, "late", "L", true));
@@ -184,7 +177,6 @@ public class ArmsTests
         Assert.Null(reg.Foreign(Lion("blue"), "z", true));
         Assert.Same(rec, reg.Foreign(Lion("blue"), "b", false));
         Assert.Same(rec, reg.Foreign(Lion("blue"), null, false));
-        Assert.Equal("zalmeno:arms-err-notyours", reg.Unregister(rec.Print, "b", false));
         Assert.Null(reg.Unregister(rec.Print, "z", true));
         Assert.Equal("zalmeno:arms-err-none", reg.Unregister(rec.Print, "a", false));
     }

@@ -1,15 +1,13 @@
 /*
  * The back standard: slot 15 of the character inventory on both sides, its slot rules, its grid in
  * the character window with the custom icon, and its drawing on the player's back in a render
- * frame, with the rules that skip it.
+ * frame, with the rules that skip it. Crafting and the tooltip are with the arms (ArmsTests).
  */
 using System.Linq;
-using System.Text;
 using StandIn;
 using SyriRex;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.Common;
 using Xunit;
@@ -40,9 +38,9 @@ public class BackStandardTests
     {
         using var game = TestGame.Boot();
         var ann = game.Join("uid-ann", "Ann");
-        ann.ActiveHotbarSlot.Itemstack = new ItemStack(game.Server.World.GetBlock(new AssetLocation("game:stone")), 5);
+        ann.ActiveHotbarSlot.Itemstack = Stack(game, "game:stone", 5);
         Assert.Equal(0, game.MoveToCharacter(ann, BackStandardSystem.SlotIndex, 5));
-        ann.ActiveHotbarSlot.Itemstack = new ItemStack(game.Server.World.GetItem(new AssetLocation("zalmeno:backstandard")), 3);
+        ann.ActiveHotbarSlot.Itemstack = Stack(game, "zalmeno:backstandard", 3);
         Assert.Equal(1, game.MoveToCharacter(ann, BackStandardSystem.SlotIndex, 3));
         Assert.Equal(0, game.MoveToCharacter(ann, BackStandardSystem.SlotIndex, 2));
         Assert.Equal(2, ann.ActiveHotbarSlot.Itemstack.StackSize);
@@ -82,17 +80,10 @@ public class BackStandardTests
         Assert.Equal((new AssetLocation("zalmeno:textures/icons/backstandard.svg"), 3, 3, 48, 48, -1), Assert.Single(game.Client.Gui.DrawnSvgs));
     }
 
-    static ItemStack Standard(StandInGame game, BannerDesign d)
-    {
-        var stack = new ItemStack(game.Server.World.GetItem(new AssetLocation("zalmeno:backstandard")));
-        d?.ToStack(stack);
-        return stack;
-    }
-
     static GamePlayer Wearing(StandInGame game, string uid, BannerDesign d)
     {
         var player = game.Join(uid, uid);
-        player.ActiveHotbarSlot.Itemstack = Standard(game, d);
+        player.ActiveHotbarSlot.Itemstack = Stack(game, "zalmeno:backstandard", 1, d);
         Assert.Equal(1, game.MoveToCharacter(player, BackStandardSystem.SlotIndex, 1));
         return player;
     }
@@ -122,29 +113,6 @@ public class BackStandardTests
         Assert.Single(render.Uploaded);
         game.Dispose();
         Assert.True(mesh.Disposed);
-    }
-
-    [Fact]
-    public void CraftingStripsForeignArmsAndTheTooltipNamesTheOwner()
-    {
-        using var game = TestGame.Boot();
-        var ann = game.Join("uid-ann", "Ann");
-        var bob = game.Join("uid-bob", "Bob");
-        var lion = Lion("green");
-        var banner = new ItemStack(game.Server.World.GetBlock(new AssetLocation("zalmeno:banner-north")));
-        lion.ToStack(banner);
-        bob.ActiveHotbarSlot.Itemstack = banner;
-        Assert.Equal(EnumCommandStatus.Success, game.RunCommand(bob, "/arms register Green Lion").Status);
-
-        Assert.True(BannerDesign.HasDesign(game.Craft(bob, Standard(game, lion))));
-        Assert.False(BannerDesign.HasDesign(game.Craft(ann, Standard(game, lion))));
-        Assert.Contains(ArmsRegistry.DenyText(ArmsRegistry.Client.Records.Values.Single()), game.Client.Notices.Select(n => n.Text));
-
-        Wearing(game, "uid-cid", lion);
-        var slot = CharacterOf(game.Client.World.Players.Last())[BackStandardSystem.SlotIndex];
-        var dsc = new StringBuilder();
-        slot.Itemstack.Collectible.GetHeldItemInfo(slot, dsc, game.Client.World, false);
-        Assert.Contains(Lang.Get("zalmeno:arms-of", "Green Lion", "Bob"), dsc.ToString());
     }
 
     // The client's player is the first to join; the others are seen in the third person.

@@ -2,7 +2,6 @@
  * The mod's pure design code: a design's round trip through tree attribute bytes, Sanitize against
  * the pattern lists, the arms fingerprint, and the painter composing pixels from small masks.
  */
-using System;
 using System.Collections.Generic;
 using SyriRex;
 using Vintagestory.API.Datastructures;

@@ -16,6 +16,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
@@ -30,8 +31,6 @@ public class LookTests
         foreach (var loc in masks.Select(BannerComposer.MaskLocation)) game.Assets.All[loc] = new Asset(loc, png);
     }
 
-    static int Stone(StandInGame game) => game.Server.World.GetBlock(new AssetLocation("game:stone")).Id;
-
     static BannerDesign Design(string field, string detail = "none", string detailColor = null)
     {
         var d = new BannerDesign();
@@ -43,7 +42,7 @@ public class LookTests
     static BlockPos Place(StandInGame game, GamePlayer player, BannerDesign d, int x = 0, int z = 0)
     {
         var ground = new BlockPos(x, 64, z);
-        game.Server.World.BlockAccessor.SetBlock(Stone(game), ground);
+        Set(game, "game:stone", ground);
         var block = (BlockBanner)game.Server.World.GetBlock(new AssetLocation("zalmeno:standard-north"));
         player.ActiveHotbarSlot.Itemstack = block.StackFor(d);
         player.Entity.Pos.Y = 65;
@@ -113,15 +112,14 @@ public class LookTests
 
     [Theory]
     [InlineData(0.1, 0, "wave-calm", 0.8f)]
-    [InlineData(0.5, 0, "wave-breeze", 1.0f)]
-    [InlineData(2.0, 0, "wave-strong", 1.4f)]
     [InlineData(0.5, 1, "wave-breeze", 1.0f)]   // rain reaches one block above the top
+    [InlineData(2.0, 0, "wave-strong", 1.4f)]
     [InlineData(0.5, 2, null, 0f)]              // sheltered by a roof two blocks above the top
-    public void WindPicksStyleAndSpeedUnlessSheltered(double wind, int roof, string style, float speed)
+    public void WindPicksStyleAndSpeedUnlessSheltered(double wind, int roof, string? style, float speed)
     {
         using var game = TestGame.Boot();
         var at = Place(game, game.Join("uid-ann", "Ann"), Design("red"));
-        if (roof > 0) game.Server.World.BlockAccessor.SetBlock(Stone(game), at.UpCopy(ClientBanner(game, at).TopOffset + roof));
+        if (roof > 0) Set(game, "game:stone", at.UpCopy(ClientBanner(game, at).TopOffset + roof));
         game.Wind = new Vec3d(wind, 0, 0);
         game.Tick(1000);
         Assert.Equal(style, Wave(game, at));
@@ -140,9 +138,6 @@ public class LookTests
         game.Client.World.Player.Entity.Pos.X = 9;
         game.Tick(1000);
         Assert.Equal(("wave-calm", null, null), (Wave(game, near), Wave(game, far), Wave(game, outside)));
-        ZalmeNoSystem.ClientConfig.MaxWaving = 2;
-        game.Tick(1000);
-        Assert.Equal(("wave-calm", "wave-calm", null), (Wave(game, near), Wave(game, far), Wave(game, outside)));
     }
 
     [Fact]

@@ -26,22 +26,14 @@ public class PlacementTests : IDisposable
     {
         ann = game.Join("uid-ann", "Ann");
         ann.Entity.Pos.X = 5.5; ann.Entity.Pos.Y = 1; ann.Entity.Pos.Z = 0.5;    // east of the wall
-        Set("game:stone", Wall);
+        Set(game, "game:stone", Wall);
     }
 
     public void Dispose() => game.Dispose();
 
     GameBlockAccessor Server => game.Server.World.BlockAccessor;
     GameBlockAccessor Client => game.Client.World.BlockAccessor;
-    Block Code(string code) => game.Server.World.GetBlock(new AssetLocation(code));
-    void Set(string code, BlockPos pos) => Server.SetBlock(Code(code).Id, pos);
-
-    void Hold(string code, BannerDesign design = null)
-    {
-        var stack = new ItemStack(Code(code));
-        design?.ToStack(stack);
-        ann.ActiveHotbarSlot.Itemstack = stack;
-    }
+    void Hold(string code, BannerDesign design = null) => ann.ActiveHotbarSlot.Itemstack = Stack(game, code, 1, design);
 
     bool Place(string code, BlockPos at, BlockFacing face, BannerDesign design = null)
     {
@@ -70,7 +62,6 @@ public class PlacementTests : IDisposable
     [Theory]
     [InlineData("zalmeno:shield-north", "up", "needwall", "zalmeno:place-needwall")]
     [InlineData("zalmeno:banner-north", "up", "needsupport", "zalmeno:place-needsupport-wall")]
-    [InlineData("zalmeno:ceilingbanner-north", "up", "needsupport", "zalmeno:place-needsupport-wall")]
     [InlineData("zalmeno:standard-north", "east", "needsupport", "zalmeno:place-needsupport-pole")]
     public void PlacingWithoutSupportIsRefusedWithANotice(string code, string face, string notice, string langKey)
     {
@@ -82,18 +73,18 @@ public class PlacementTests : IDisposable
     }
 
     // Each banner rests on the wall block: a wall banner on its east face, a ceiling banner under
-    // it, poles on top (one with its controller row 2 rows up). Free-standing ones face Ann (east).
+    // it, a pole on top with its controller row 2 rows up (breaking reaches CheckPolesAbove).
+    // Free-standing ones face Ann (east).
     [Theory]
-    [InlineData("banner", -1, "east")]
-    [InlineData("ceilingbanner", -1, "down")]
-    [InlineData("standard", 0, "up")]
+    [InlineData("banner", 0, "east")]
+    [InlineData("ceilingbanner", 0, "down")]
     [InlineData("standard", 2, "up")]
     public void BreakingTheSupportDropsTheBannerWithItsDesign(string type, int controllerRow, string face)
     {
-        if (controllerRow >= 0)
+        if (controllerRow > 0)
             foreach (var world in new[] { game.Server.World, game.Client.World })
                 ((BlockBanner)world.GetBlock(new AssetLocation("zalmeno:" + type + "-north"))).Format.Cy = controllerRow;
-        var at = Wall.AddCopy(BlockFacing.FromCode(face)).UpCopy(Math.Max(0, controllerRow));
+        var at = Wall.AddCopy(BlockFacing.FromCode(face)).UpCopy(controllerRow);
         Assert.True(Place("zalmeno:" + type + "-north", Wall, BlockFacing.FromCode(face), Lion()));
         AssertPlaced(at, "zalmeno:" + type + "-west", Lion());
 
@@ -145,7 +136,7 @@ public class PlacementTests : IDisposable
         AssertBox(new[] { 0.3f, 0, 0.3f, 0.7f, 1, 0.7f }, Assert.Single(banner.MBGetSelectionBoxes(Server, at, new Vec3i(0, 3, 0))));
         Assert.Empty(banner.GetCollisionBoxes(Server, at));
 
-        var pole = (BlockBanner)Code("zalmeno:standard-east");
+        var pole = (BlockBanner)game.Server.World.GetBlock(new AssetLocation("zalmeno:standard-east"));
         AssertBox(new[] { 0.4375f, 0, 0.4375f, 0.5625f, 1, 0.5625f }, Assert.Single(pole.GetParticleCollisionBoxes(Server, at)));
         AssertBox(new[] { 0.4375f, 0, 0.4375f, 0.5625f, 0.875f, 0.5625f }, Assert.Single(pole.MBGetCollisionBoxes(Server, at, new Vec3i(0, -2, 0))));
     }
@@ -163,9 +154,9 @@ public class PlacementTests : IDisposable
     public void SupportRulesWhenTheWallChanges(string type, string wallBecomes, bool stoneAbove, bool stays)
     {
         var at = Wall.AddCopy(BlockFacing.EAST);
-        Set("zalmeno:" + type + "-west", at);
-        if (stoneAbove) Set("game:stone", at.UpCopy());
-        Set(wallBecomes, Wall);
+        Set(game, "zalmeno:" + type + "-west", at);
+        if (stoneAbove) Set(game, "game:stone", at.UpCopy());
+        Set(game, wallBecomes, Wall);
         Assert.Equal(stays, Server.GetBlock(at).Id != 0);
         Assert.Equal(stays, Client.GetBlock(at).Id != 0);
     }

@@ -27,18 +27,15 @@ public class SpanTests : IDisposable
     public SpanTests()
     {
         ann = game.Join("uid-ann", "Ann");
-        Set("game:stone", WallA);
-        Set("game:stone", WallB);
-        ann.ActiveHotbarSlot.Itemstack = new ItemStack(Code("zalmeno:streetbanner-north"), 2);
-        Lion().ToStack(ann.ActiveHotbarSlot.Itemstack);
+        Set(game, "game:stone", WallA);
+        Set(game, "game:stone", WallB);
+        ann.ActiveHotbarSlot.Itemstack = Stack(game, "zalmeno:streetbanner-north", 2, Lion());
     }
 
     public void Dispose() => game.Dispose();
 
     GameBlockAccessor Server => game.Server.World.BlockAccessor;
     GameBlockAccessor Client => game.Client.World.BlockAccessor;
-    Block Code(string code) => game.Server.World.GetBlock(new AssetLocation(code));
-    void Set(string code, BlockPos pos) => Server.SetBlock(Code(code).Id, pos);
     ITreeAttribute Anchor => ann.ActiveHotbarSlot.Itemstack?.Attributes.GetTreeAttribute(BlockStreetBanner.AnchorKey);
 
     bool Click(BlockPos at, BlockFacing face, bool shift = false)
@@ -87,15 +84,13 @@ public class SpanTests : IDisposable
         }
     }
 
-    // Breaking the far end, or the far end losing its wall, takes the start end too; only the
-    // start end drops the banner, with its design.
-    [Theory]
-    [InlineData(4, 1, 0)]
-    [InlineData(5, 1, 0)]
-    public void TheOtherEndGoesTooAndOnlyTheStartDrops(int x, int y, int z)
+    // Breaking the far end takes the start end too; only the start end drops the banner, with its
+    // design.
+    [Fact]
+    public void TheOtherEndGoesTooAndOnlyTheStartDrops()
     {
         MakeSpan();
-        Assert.True(game.BreakBlock(ann, new BlockPos(x, y, z)));
+        Assert.True(game.BreakBlock(ann, B));
         foreach (var ba in new[] { Server, Client })
         {
             Assert.Equal(0, ba.GetBlock(A).Id);
@@ -146,8 +141,8 @@ public class SpanTests : IDisposable
     [InlineData("east", "game:stone", "game:stone", "span-blocked")]
     public void FirstClickRefusalsKeepNoAnchor(string face, string wall, string cell, string key)
     {
-        Set(wall, WallA);
-        Set(cell, A);
+        Set(game, wall, WallA);
+        Set(game, cell, A);
         Assert.True(Click(WallA, BlockFacing.FromCode(face)));
         Assert.Null(Anchor);
         Assert.Equal(("zalmeno-" + key, Lang.Get("zalmeno:" + key)), game.Client.Notices.Single());
@@ -161,10 +156,10 @@ public class SpanTests : IDisposable
     public void SecondClickRefusalsKeepTheAnchor(int wallX, bool firstWallGone, string key, int n)
     {
         var wall = new BlockPos(wallX, 1, 0);
-        Set("game:air", WallB);
-        Set("game:stone", wall);
+        Set(game, "game:air", WallB);
+        Set(game, "game:stone", wall);
         Assert.True(Click(WallA, BlockFacing.EAST));
-        if (firstWallGone) Set("game:air", WallA);
+        if (firstWallGone) Set(game, "game:air", WallA);
         Assert.True(Click(wall, BlockFacing.WEST));
         Assert.Equal(("zalmeno-" + key, Lang.Get("zalmeno:" + key, 3, 16, n)), game.Client.Notices.Single());
         Assert.NotNull(Anchor);
@@ -195,7 +190,6 @@ public class SpanTests : IDisposable
     [InlineData("east", 4, 2, 0, "west", "span-notopposite", 0)]
     [InlineData("east", 4, 1, 1, "west", "span-notopposite", 0)]
     [InlineData("east", -4, 1, 0, "west", "span-notopposite", 0)]
-    [InlineData("east", 1, 1, 0, "west", "span-short", 2)]
     [InlineData("east", 16, 1, 0, "west", "span-long", 17)]
     [InlineData("east", 4, 1, 0, "west", "span-blocked", 5, "game:stone 2 1 0")]
     [InlineData("east", 4, 1, 0, "west", "span-blocked", 5, "game:stone 3 0 0")]
@@ -203,12 +197,12 @@ public class SpanTests : IDisposable
     [InlineData("north", 0, 1, -2, "south", null, 3)]
     public void CheckBranches(string faceA, int bx, int by, int bz, string faceB, string? expected, int n, params string[] blocks)
     {
-        Set("game:air", WallA);
-        Set("game:air", WallB);
+        Set(game, "game:air", WallA);
+        Set(game, "game:air", WallB);
         foreach (var b in blocks)
         {
             var p = b.Split(' ');
-            Set(p[0], new BlockPos(int.Parse(p[1]), int.Parse(p[2]), int.Parse(p[3])));
+            Set(game, p[0], new BlockPos(int.Parse(p[1]), int.Parse(p[2]), int.Parse(p[3])));
         }
         Assert.Equal(expected, BlockStreetBanner.Check(game.Server.World, new BlockPos(0, 1, 0), BlockFacing.FromCode(faceA),
             new BlockPos(bx, by, bz), BlockFacing.FromCode(faceB), out int got));

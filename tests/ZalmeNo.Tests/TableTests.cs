@@ -6,7 +6,6 @@
 using System;
 using System.Linq;
 using Gui.Widgets.Basic;
-using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
 using StandIn;
 using SyriRex;
@@ -14,6 +13,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Xunit;
+using static ZalmeNo.Tests.TestGame;
 
 namespace ZalmeNo.Tests;
 
@@ -30,9 +30,6 @@ public class TableTests
         return game;
     }
 
-    static ItemStack Stack(StandInGame game, string code, int size = 1)
-        => new((CollectibleObject)game.Server.World.GetBlock(new AssetLocation(code)) ?? game.Server.World.GetItem(new AssetLocation(code)), size);
-
     static ItemStack Bucket(StandInGame game, string dye, int items)
     {
         var stack = Stack(game, "game:bucket");
@@ -41,13 +38,6 @@ public class TableTests
     }
 
     static int Litres(ItemSlot slot) => ((GameLiquidContainer)slot.Itemstack.Block).GetContent(slot.Itemstack)?.StackSize ?? 0;
-
-    static ItemStack Banner(StandInGame game, BannerDesign d, string code = "zalmeno:banner-north")
-    {
-        var stack = Stack(game, code);
-        d?.ToStack(stack);
-        return stack;
-    }
 
     static BannerDesign Lion(string color)
     {
@@ -256,7 +246,7 @@ public class TableTests
         be.Inventory[0].Itemstack = why switch
         {
             "nobanner" => null,
-            "badsize" => Banner(game, null, "zalmeno:shield-north"),
+            "badsize" => Stack(game, "zalmeno:shield-north"),
             "nochange" => Banner(game, target),
             _ => Banner(game, null),
         };

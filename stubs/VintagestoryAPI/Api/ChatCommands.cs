@@ -21,7 +21,6 @@ namespace Vintagestory.API.Common
     public interface IChatCommand
     {
         string Name { get; }
-        string Description { get; }
         IReadOnlyList<string> Aliases { get; }
         // Null when the command asks for no privilege of its own.
         string RequiredPrivilege { get; }
@@ -54,7 +53,6 @@ namespace Vintagestory.API.Common
         readonly Dictionary<string, IChatCommand> subcommands = new();
         readonly List<ICommandArgumentParser> parsers = new();
         public string Name { get; }
-        public string Description { get; private set; }
         public IReadOnlyList<string> Aliases => aliases;
         public string RequiredPrivilege { get; private set; }
         public bool PlayerRequired { get; private set; }
@@ -65,7 +63,8 @@ namespace Vintagestory.API.Common
         public ChatCommand(string name, ChatCommand parent) { Name = name; this.parent = parent; }
 
         public IChatCommand WithAlias(params string[] names) { aliases.AddRange(names); return this; }
-        public IChatCommand WithDescription(string description) { Description = description; return this; }
+        // No help is shown here, so the text is not kept.
+        public IChatCommand WithDescription(string description) => this;
         public IChatCommand RequiresPrivilege(string privilege) { RequiredPrivilege = privilege; return this; }
         public IChatCommand RequiresPlayer() { PlayerRequired = true; return this; }
         public IChatCommand BeginSubCommand(string name) => subcommands[name] = new ChatCommand(name, this);
@@ -77,7 +76,6 @@ namespace Vintagestory.API.Common
     public interface ICommandArgumentParser
     {
         string ArgumentName { get; }
-        bool IsMandatoryArg { get; }
         // Takes this argument's value from the front of rest and leaves the remainder there; false when the
         // text is missing (for a mandatory argument) or does not fit.
         bool TryParse(ref string rest, out object value);
@@ -136,7 +134,7 @@ namespace Vintagestory.API.Common
     {
         public EnumCommandStatus Status { get; set; }
         public string StatusMessage { get; set; }
-        public static TextCommandResult Success(string message = "") => new() { Status = EnumCommandStatus.Success, StatusMessage = message };
+        public static TextCommandResult Success(string message) => new() { Status = EnumCommandStatus.Success, StatusMessage = message };
         public static TextCommandResult Error(string message) => new() { Status = EnumCommandStatus.Error, StatusMessage = message };
     }
 }

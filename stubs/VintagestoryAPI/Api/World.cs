@@ -19,7 +19,7 @@ namespace Vintagestory.API.Common
         // Null for a code that no block has.
         Block GetBlock(AssetLocation blockCode);
         Item GetItem(AssetLocation itemCode);
-        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, bool randomizePitch, float range);
     }
 
     public interface IBlockAccessor
@@ -45,7 +45,7 @@ namespace Vintagestory.API.Common
     }
 
     [Flags]
-    public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2 }
+    public enum EnumBlockAccessFlags { BuildOrBreak = 1, Use = 2 }
 }
 
 namespace Vintagestory.API.Server

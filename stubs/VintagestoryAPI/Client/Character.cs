@@ -69,8 +69,6 @@ namespace Vintagestory.Client.NoObf
 
         public GuiDialogCharacter(ICoreClientAPI capi) : base(capi) { }
 
-        public override string ToggleKeyCombinationCode => "characterdialog";
-
         public override void OnGuiOpened()
         {
             characterInv = capi.World.Player?.InventoryManager?.GetOwnInventory(GlobalConstants.characterInvClassName);

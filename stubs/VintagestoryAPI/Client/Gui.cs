@@ -10,7 +10,7 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client;
 
-public abstract class GuiDialog : IDisposable
+public abstract class GuiDialog
 {
     protected ICoreClientAPI capi;
     bool opened;
@@ -19,10 +19,6 @@ public abstract class GuiDialog : IDisposable
     public event Action OnClosed;
 
     protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
-
-    public abstract string ToggleKeyCombinationCode { get; }
-    public virtual bool IsDuplicate => false;
-    public virtual bool IsOpened() => opened;
 
     public virtual bool TryOpen()
     {
@@ -45,20 +41,16 @@ public abstract class GuiDialog : IDisposable
 
     public virtual void OnGuiOpened() { }
     public virtual void OnGuiClosed() { }
-    public virtual void Dispose() { }
 }
 
 public class GuiComposer
 {
     public readonly List<GuiElementItemSlotGridBase> SlotGrids = new();
 
-    /* A grid of the given slots of the inventory, columns wide; clicks go out through sendPacket. */
-    public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null)
+    /* Keeps a grid of the given slots of the inventory; nothing is clicked here, so sendPacket and columns go unused. */
+    public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key)
     {
-        SlotGrids.Add(new GuiElementItemSlotGridBase
-        {
-            inventory = inventory, SendPacket = sendPacket, cols = columns, selectiveSlots = selectiveSlots, Bounds = bounds, Key = key
-        });
+        SlotGrids.Add(new GuiElementItemSlotGridBase { inventory = inventory, selectiveSlots = selectiveSlots, Bounds = bounds, Key = key });
         return this;
     }
 }
@@ -76,8 +68,6 @@ public class GuiElementItemSlotGridBase
 {
     public static double unscaledSlotPadding = 3;
     public IInventory inventory;
-    public Action<object> SendPacket;
-    public int cols;
     public int[] selectiveSlots;
     public ElementBounds Bounds;
     public string Key;

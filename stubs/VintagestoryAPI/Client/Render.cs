@@ -91,7 +91,6 @@ public interface IBlockTextureAtlasAPI : ITextureAtlasAPI { }
 /* Where a texture sits: which atlas texture, and its corners in atlas UV space. */
 public class TextureAtlasPosition
 {
-    public int atlasTextureId;
     public int atlasNumber;
     public float x1, y1, x2, y2;
 }

@@ -17,10 +17,10 @@ namespace Vintagestory.API.Common
         public Block Block;
 
         public virtual void Initialize(ICoreAPI api) { Api = api; }
-        public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
+        public virtual void OnBlockPlaced(ItemStack byItemStack) { }
         public virtual void OnBlockRemoved() { }
         public virtual void OnBlockUnloaded() { }
-        public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
+        public virtual void OnBlockBroken(IPlayer byPlayer) { }
         // True when the entity's meshes replace the block's default mesh.
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
         public virtual void ToTreeAttributes(ITreeAttribute tree) { }

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Vintagestory.API.Client;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -26,7 +25,6 @@ namespace Vintagestory.API.Common
     {
         public int Id;
         public AssetLocation Code;
-        public string Class;
         public VariantDictionary Variant = new();
         public JsonObject Attributes;
         protected ICoreAPI api;
@@ -72,7 +70,7 @@ namespace Vintagestory.API.Common
         internal bool Liquid;
 
         public virtual bool IsLiquid() => Liquid;
-        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => false;
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea) => false;
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
 
         public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
@@ -156,8 +154,8 @@ namespace Vintagestory.API.Common
     }
 
     public enum EnumHandHandling { NotHandled, Handled }
-    public enum EnumMouseButton { Left, Right }
-    public enum EnumItemRenderTarget { Gui, HandFp, HandTp, Ground }
+    public enum EnumMouseButton { Right }
+    public enum EnumItemRenderTarget { Gui, HandFp }
 }
 
 namespace Vintagestory.GameContent

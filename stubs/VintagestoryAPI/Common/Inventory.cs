@@ -98,10 +98,10 @@ namespace Vintagestory.API.Common
     {
         protected ItemSlot[] slots;
 
-        public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api, NewSlotDelegate onNewSlot = null) : base(invId, api)
+        public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api, NewSlotDelegate onNewSlot) : base(invId, api)
         {
             slots = new ItemSlot[quantitySlots];
-            for (int i = 0; i < quantitySlots; i++) slots[i] = onNewSlot?.Invoke(i, this) ?? new ItemSlotSurvival(this);
+            for (int i = 0; i < quantitySlots; i++) slots[i] = onNewSlot(i, this);
         }
 
         public override int Count => slots.Length;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for part of the game engine's API (not the real engine): shapes as read from shape JSON
- * (textures, elements with faces and children, animations) and the animation side of block
+ * (elements with faces and children, animations) and the animation side of block
  * entities. The animator keeps which animations run and their frame; nothing is drawn.
  */
 using System;
@@ -14,9 +14,6 @@ namespace Vintagestory.API.Common
 {
     public class Shape
     {
-        public int TextureWidth = 16, TextureHeight = 16;
-        public Dictionary<string, int[]> TextureSizes = new();
-        public Dictionary<string, AssetLocation> Textures = new();
         public ShapeElement[] Elements;
         public Animation[] Animations;
 
@@ -35,14 +32,13 @@ namespace Vintagestory.API.Common
 
     public class ShapeElementFace
     {
-        // "#code" of an entry in the shape's textures.
+        // "#code": the texture code the texture source is asked for.
         public string Texture;
-        public float[] Uv;
     }
 
     public class Animation
     {
-        public string Name, Code;
+        public string Code;
         public int QuantityFrames;
     }
 

@@ -11,7 +11,7 @@ using Vintagestory.API.Client;
 
 namespace Vintagestory.API.Common
 {
-    /* Reads as "domain:path" from JSON (shape textures, blocktypes); a bare path means "game". */
+    /* Reads as "domain:path" from JSON (an item type's textures); a bare path means "game". */
     [JsonConverter(typeof(AssetLocationJsonConverter))]
     public class AssetLocation
     {

@@ -18,17 +18,15 @@ public class JsonObject
 
     public bool Exists => Token != null;
 
-    public string AsString(string defaultValue = null) =>
+    public string AsString(string defaultValue) =>
         Token is JValue { Type: not JTokenType.Null } ? Token.ToObject<string>() : defaultValue;
 
-    public float AsFloat(float defaultValue = 0) =>
+    public float AsFloat(float defaultValue) =>
         Token?.Type is JTokenType.Float or JTokenType.Integer ? Token.ToObject<float>() : defaultValue;
 
     // defaultDomain would apply to asset locations inside the array; plain values ignore it.
-    public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) =>
+    public T[] AsArray<T>(T[] defaultValue, string defaultDomain) =>
         Token is JArray a ? a.ToObject<T[]>() : defaultValue;
-
-    public T AsObject<T>(T defaultValue = default) => Exists ? Token.ToObject<T>() : defaultValue;
 }
 
 public static class JsonUtil

@@ -19,7 +19,7 @@ public class BlockPos
     public BlockPos AddCopy(int x, int y, int z) => new BlockPos(X + x, Y + y, Z + z) { dimension = dimension };
     public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
     public BlockPos UpCopy(int length = 1) => AddCopy(0, length, 0);
-    public BlockPos DownCopy(int length = 1) => AddCopy(0, -length, 0);
+    public BlockPos DownCopy(int length) => AddCopy(0, -length, 0);
     public BlockPos SubCopy(BlockPos pos) => AddCopy(-pos.X, -pos.Y, -pos.Z);
     public Vec3i ToVec3i() => new Vec3i(X, Y, Z);
     public Vec3d ToVec3d() => new Vec3d(X, Y, Z);

@@ -53,9 +53,9 @@ public class TreeAttribute : ITreeAttribute
     public bool HasAttribute(string key) => values.ContainsKey(key);
     public void RemoveAttribute(string key) => values.Remove(key);
     public ITreeAttribute GetTreeAttribute(string key) => this[key] as ITreeAttribute;
-    public string GetString(string key, string defaultValue = null) => this[key]?.GetValue() is string s ? s : defaultValue;
-    public int GetInt(string key, int defaultValue = 0) => this[key]?.GetValue() is int i ? i : defaultValue;
-    public bool GetBool(string key, bool defaultValue = false) => this[key]?.GetValue() is bool b ? b : defaultValue;
+    public string GetString(string key, string defaultValue) => this[key]?.GetValue() is string s ? s : defaultValue;
+    public int GetInt(string key, int defaultValue) => this[key]?.GetValue() is int i ? i : defaultValue;
+    public bool GetBool(string key, bool defaultValue) => this[key]?.GetValue() is bool b ? b : defaultValue;
     public void SetString(string key, string value) => values[key] = new ValueAttribute(value);
     public void SetInt(string key, int value) => values[key] = new ValueAttribute(value);
     public void SetBool(string key, bool value) => values[key] = new ValueAttribute(value);

@@ -116,7 +116,7 @@ public partial class GameWorld
     IBlockAccessor IWorldAccessor.BlockAccessor => BlockAccessor;
     public ILandClaimAPI Claims => Api.Game.Claims;
 
-    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32)
+    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, bool randomizePitch, float range)
         => Sounds.Add((location, new Vec3d(posx, posy, posz)));
 }
 
@@ -172,8 +172,7 @@ public partial class StandInGame
         var sel = blockSel.Clone();
         if (Server.World.BlockAccessor.GetBlock(sel.Position).Replaceable < 6000) sel.Position = sel.Position.AddCopy(sel.Face);
         string failureCode = null;
-        var own = Client.World.Player;
-        if (own?.PlayerUID == player.PlayerUID)
+        if (Own(player) is { } own)
         {
             var pos = player.Entity.Pos;
             own.Entity.Pos = new EntityPos { X = pos.X, Y = pos.Y, Z = pos.Z, Dimension = pos.Dimension };
@@ -193,7 +192,7 @@ public partial class StandInGame
         var ba = Server.World.BlockAccessor;
         int oldId = ba.GetBlock(pos).Id;
         if (oldId == 0 || !Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak)) return false;
-        if (Client.World.Player?.PlayerUID == player.PlayerUID) Client.World.BlockAccessor.BreakBlock(pos, Client.World.Player);
+        if (Own(player) is { } own) Client.World.BlockAccessor.BreakBlock(pos, own);
         ba.BreakBlock(pos, player);
         Server.Event.FireDidBreakBlock(player, oldId, new BlockSelection { Position = pos.Copy() });
         return true;

@@ -14,7 +14,7 @@ public partial class StandInGame
 {
     public ItemStack Craft(GamePlayer player, ItemStack output, params ItemStack[] inputs)
     {
-        if (Client.World.Player is { } own && own.PlayerUID == player.PlayerUID) CraftOn(Client, own, output, inputs);
+        if (Own(player) is { } own) CraftOn(Client, own, output, inputs);
         return CraftOn(Server, player, output, inputs);
     }
 

@@ -119,7 +119,7 @@ public partial class GameTesselator : ITesselatorAPI
         into.AddMeshData(mesh);
     }
 
-    public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0) => new GameTextureSource(capi, new());
+    public ITexPositionSource GetTextureSource(Block block, int altTextureNumber) => new GameTextureSource(capi, new());
     public ITexPositionSource GetTextureSource(Item item) => new GameTextureSource(capi, item.Textures ?? new());
 }
 
@@ -167,7 +167,7 @@ public partial class GameAtlas : IBlockTextureAtlasAPI
         if (bmp.Width > Size.Width || y + bmp.Height > Size.Height) return null;
         var pos = new TextureAtlasPosition
         {
-            atlasTextureId = 1, x1 = (float)x / Size.Width, y1 = (float)y / Size.Height,
+            x1 = (float)x / Size.Width, y1 = (float)y / Size.Height,
             x2 = (float)(x + bmp.Width) / Size.Width, y2 = (float)(y + bmp.Height) / Size.Height
         };
         x += bmp.Width;
@@ -177,7 +177,7 @@ public partial class GameAtlas : IBlockTextureAtlasAPI
 
     // Without a factory the texture is the PNG asset textures/<path>.png of the location's domain (a
     // location that already is that full asset path is taken as it is).
-    public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, CreateTextureDelegate onCreate = null)
+    public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, CreateTextureDelegate onCreate)
     {
         textureSubId = 0;
         if (Textures.TryGetValue(path, out var hit)) { texPos = hit.Pos; return true; }

@@ -2,7 +2,7 @@
  * The stand-in game (not the real game): the API each side hands the mod. GameApi holds what both
  * sides share (world, events, network, logger, mod systems, class registries, object cache, mod
  * config files); ServerApi and ClientApi add their side's members. Also the asset store, the log
- * and the save game. Members no job reaches yet throw NotImplementedException.
+ * and the save game.
  */
 using System;
 using System.Collections.Generic;

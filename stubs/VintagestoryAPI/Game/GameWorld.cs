@@ -3,7 +3,6 @@
  * the list index is the id, and its online players) and a joined player with a 10-slot hotbar,
  * privileges and game mode. The client world's Player is the first player who joined.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Client;

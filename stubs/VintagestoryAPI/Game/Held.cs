@@ -12,13 +12,11 @@ namespace StandIn;
 public partial class StandInGame
 {
     // Aiming at blockSel, with shift held or not; true when the server's collectible handled it.
-    public bool UseHeld(GamePlayer player, BlockSelection blockSel, bool shift = false)
+    public bool UseHeld(GamePlayer player, BlockSelection blockSel, bool shift)
     {
-        var own = Client.World.Player;
-        bool mine = own?.PlayerUID == player.PlayerUID;
-        if (mine) { SendHotbarSlot(player, own); Interact(own, blockSel, shift); }
+        if (Own(player) is { } own) { MirrorHand(player); Interact(own, blockSel, shift); }
         bool handled = Interact(player, blockSel, shift);
-        if (mine) SendHotbarSlot(player, own);
+        MirrorHand(player);
         return handled;
     }
 
@@ -29,14 +27,6 @@ public partial class StandInGame
         player.Entity.Controls.ShiftKey = shift;
         slot.Itemstack?.Collectible.OnHeldInteractStart(slot, player.Entity, blockSel.Clone(), null, true, ref handling);
         return handling == EnumHandHandling.Handled;
-    }
-
-    // The client's copy is made of its own block or item.
-    void SendHotbarSlot(GamePlayer from, GamePlayer to)
-    {
-        to.ActiveSlot = from.ActiveSlot;
-        var stack = from.ActiveHotbarSlot.Itemstack;
-        to.ActiveHotbarSlot.Itemstack = stack == null ? null : OnSide(Client, stack);
     }
 }
 

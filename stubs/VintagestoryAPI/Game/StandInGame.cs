@@ -92,7 +92,6 @@ public partial class StandInGame : IDisposable
             {
                 var c = (T)Activator.CreateInstance(type);
                 c.Id = into.Count;
-                c.Class = className;
                 c.Code = new AssetLocation(asset.Location.Domain, string.Concat(combo.Select(v => "-" + v.state).Prepend((string)json["code"])));
                 foreach (var (group, state) in combo) c.Variant[group] = state;
                 c.Attributes = json["attributes"] is JToken attr ? new JsonObject(attr) : null;

@@ -8,7 +8,7 @@
  * into an open block inventory by the target slot's rules; CloseInventory is the server closing
  * one. The client keeps its open dialogs. The stand-in's liquid container (class "LiquidContainer",
  * game:bucket) keeps its content stack in the container stack's attributes. Items are tesselated
- * as a flat plate, a block's default mesh is a cube with its textures.
+ * as a flat plate, a block's default mesh is a cube.
  */
 using System;
 using System.Collections.Generic;
@@ -90,15 +90,15 @@ public partial class GameNetwork
         if (p.Opened) inv.Open(Sender); else inv.Close(Sender);
     }
 
-    public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null)
+    public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data)
         => Api.Game.Server.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedClientPacket(Sender, packetId, data?.ToArray());
 
     // From the server: to the entity at pos on the player's client, or into another player's Inbox.
-    public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null)
+    public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId)
     {
         var client = Api.Game.Client;
-        if (client.World.Player?.PlayerUID == player.PlayerUID) client.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data?.ToArray());
-        else (player as GamePlayer)?.Inbox.Add((pos, packetId, data));
+        if (client.World.Player?.PlayerUID == player.PlayerUID) client.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, null);
+        else (player as GamePlayer)?.Inbox.Add((pos, packetId));
     }
 }
 
