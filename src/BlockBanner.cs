@@ -364,8 +364,8 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
         var st = outputSlot?.Itemstack;
         if (!BannerDesign.HasDesign(st)) return;
         // Only designs found in the registry are checked; unregistered or design-less results are
-        // kept as crafted.
-        var rec = ArmsRegistry.For(api)?.Find(BannerDesign.FromStack(st));
+        // kept as crafted. The design is looked up as this block shows it, as the tooltip does.
+        var rec = ArmsRegistry.For(api)?.Find(DesignOf(st));
         if (rec == null) return;                                    // not registered arms
         var player = (outputSlot.Inventory as InventoryBasePlayer)?.Player;
         // Crafting-grid outputs may not belong to a player inventory, so the first input slot in a

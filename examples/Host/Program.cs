@@ -23,7 +23,7 @@ var player = game.Join("host-player", "Player", admin: true);
 
 Console.WriteLine("Server systems: " + string.Join(", ", game.Server.Systems.Select(s => s.GetType().Name)));
 Console.WriteLine("Client systems: " + string.Join(", ", game.Client.Systems.Select(s => s.GetType().Name)));
-Console.WriteLine("Blocks: " + string.Join(", ", game.Server.World.Blocks.Select(b => b.Code)));
+Console.WriteLine("Blocks: " + string.Join(", ", game.Server.World.Blocks.Where(b => b is not GameMultiblockPart).Select(b => b.Code)));
 Console.WriteLine("Items: " + string.Join(", ", game.Server.World.Items.Skip(1).Select(i => i.Code)));
 Console.WriteLine("Patterns: " + string.Join(", ", typeof(PatternsConfig).GetFields().Where(f => f.FieldType == typeof(List<string>))
     .Select(f => f.Name + " " + ((List<string>)f.GetValue(ZalmeNoSystem.Patterns)).Count)));

@@ -87,14 +87,17 @@ public class ArmsTests
         Hold(game, bob, lion);
         Answers(game, bob, "/arms register Green Lion", true, "zalmeno:arms-registered", "Green Lion");
 
-        // A banner and a back standard: the owner keeps the arms, Ann's copy is blank, with a notice.
-        foreach (var made in new[] { Banner(game, lion), Stack(game, "zalmeno:backstandard", 1, lion) })
+        // A banner, a back standard and a shield with the lions arranged "three", which a shield
+        // shows as one: the owner keeps the arms, Ann's copy is blank, with a notice.
+        var three = Lion("green");
+        three.Arrangement = "three";
+        foreach (var made in new[] { Banner(game, lion), Stack(game, "zalmeno:backstandard", 1, lion), Stack(game, "zalmeno:shield-north", 1, three) })
         {
             Assert.True(BannerDesign.HasDesign(game.Craft(bob, made)));
             Assert.False(BannerDesign.HasDesign(game.Craft(ann, made)));
         }
         var notice = ("zalmeno-armsforeign", ArmsRegistry.DenyText(ArmsRegistry.Client.Records.Values.Single()));
-        Assert.Equal(new[] { notice, notice }, game.Client.Notices);
+        Assert.Equal(new[] { notice, notice, notice }, game.Client.Notices);
 
         // The client's tooltips of a banner and of a back standard, from the mirror.
         foreach (var held in new[] { new ItemStack(game.Client.World.Blocks[Banner(game, null).Block.Id]),

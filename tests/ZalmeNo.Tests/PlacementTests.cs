@@ -58,19 +58,24 @@ public class PlacementTests : IDisposable
         Assert.True(ann.ActiveHotbarSlot.Empty);
     }
 
-    // Clicking the wall's top or its east face; nothing is placed and the client shows why.
+    // Clicking a face of the air two cells above the wall, with room for the body; nothing is
+    // placed and the client shows why.
     [Theory]
     [InlineData("zalmeno:shield-north", "up", "needwall", "zalmeno:place-needwall")]
     [InlineData("zalmeno:banner-north", "up", "needsupport", "zalmeno:place-needsupport-wall")]
     [InlineData("zalmeno:standard-north", "east", "needsupport", "zalmeno:place-needsupport-pole")]
     public void PlacingWithoutSupportIsRefusedWithANotice(string code, string face, string notice, string langKey)
     {
-        Assert.False(Place(code, Wall, BlockFacing.FromCode(face), Lion()));
+        var air = Wall.UpCopy(2);
+        Assert.False(Place(code, air, BlockFacing.FromCode(face), Lion()));
         Assert.Equal((notice, Lang.Get(langKey)), game.Client.Notices.Single());
-        Assert.Equal(0, Server.GetBlock(Wall.AddCopy(BlockFacing.FromCode(face))).Id);
-        Assert.Equal(0, Client.GetBlock(Wall.AddCopy(BlockFacing.FromCode(face))).Id);
+        Assert.Equal(0, Server.GetBlock(air).Id);
+        Assert.Equal(0, Client.GetBlock(air).Id);
         Assert.False(ann.ActiveHotbarSlot.Empty);
     }
+
+    // A part of a banner's body in the cells around its controller (two up and down), on either side.
+    static bool HasParts(GameBlockAccessor ba, BlockPos at) => Enumerable.Range(-2, 5).Any(k => ba.GetBlock(at.UpCopy(k)) is GameMultiblockPart);
 
     // Each banner rests on the wall block: a wall banner on its east face, a ceiling banner under
     // it, a pole on top with its controller row 2 rows up (breaking reaches CheckPolesAbove).
@@ -87,10 +92,16 @@ public class PlacementTests : IDisposable
         var at = Wall.AddCopy(BlockFacing.FromCode(face)).UpCopy(controllerRow);
         Assert.True(Place("zalmeno:" + type + "-north", Wall, BlockFacing.FromCode(face), Lion()));
         AssertPlaced(at, "zalmeno:" + type + "-west", Lion());
+        Assert.True(HasParts(Server, at) && HasParts(Client, at));
+        game.Client.TesselateDirty();
+        Assert.True(game.Client.TerrainMeshes.ContainsKey(at));
 
         Assert.True(game.BreakBlock(ann, Wall));
         Assert.Equal(0, Server.GetBlock(at).Id);
         Assert.Null(Client.GetBlockEntity(at));
+        Assert.False(HasParts(Server, at) || HasParts(Client, at));
+        game.Client.TesselateDirty();
+        Assert.False(game.Client.TerrainMeshes.ContainsKey(at));   // the client no longer draws it
         var drop = Assert.Single(Server.Dropped, d => d.Stack.Block is BlockBanner).Stack;
         Assert.Equal("zalmeno:" + type + "-north", drop.Block.Code.ToString());
         Assert.Equal(Lion().Key, BannerDesign.FromStack(drop).Key);
@@ -120,6 +131,39 @@ public class PlacementTests : IDisposable
         var clientStack = new ItemStack(game.Client.World.Blocks[picked.Block.Id]) { Attributes = picked.Attributes.Clone() };
         clientStack.Collectible.GetHeldItemInfo(new ItemSlot(null) { Itemstack = clientStack }, held, game.Client.World, false);
         Assert.Equal(placed, held.ToString());
+    }
+
+    // The cloth cell under a wall banner, the two pole cells above a standard's foot and the heraldry
+    // table's second cell are filled with parts that answer the controller's boxes in their own cell.
+    [Fact]
+    public void TallBannersAndTheHeraldTableFillTheirOtherCells()
+    {
+        Set(game, "game:stone", new BlockPos(1, 0, 0));
+        Assert.False(Place("zalmeno:banner-north", Wall, BlockFacing.EAST, Lion()));   // its cloth cell is the ground
+        Assert.Equal(0, Server.GetBlock(Wall.AddCopy(BlockFacing.EAST)).Id);
+
+        var high = Wall.UpCopy();
+        Set(game, "game:stone", high);
+        Assert.True(Place("zalmeno:banner-north", high, BlockFacing.EAST, Lion()));
+        var at = high.AddCopy(BlockFacing.EAST);
+        var cloth = at.DownCopy(1);
+        Assert.IsType<GameMultiblockPart>(Client.GetBlock(cloth));
+        AssertBox(new[] { 0, 0, 0, 0.24f, 1, 1 }, Assert.Single(Server.GetBlock(cloth).GetSelectionBoxes(Server, cloth)));
+        Assert.True(game.BreakBlock(ann, cloth));
+        var drop = Assert.Single(Server.Dropped).Stack;
+        Assert.Equal(Lion().Key, BannerDesign.FromStack(drop).Key);
+        foreach (var ba in new[] { Server, Client }) Assert.Equal((0, 0), (ba.GetBlock(at).Id, ba.GetBlock(cloth).Id));
+
+        Assert.True(Place("zalmeno:standard-north", high, BlockFacing.UP, Lion()));
+        var top = high.UpCopy(3);
+        Assert.IsType<GameMultiblockPart>(Client.GetBlock(top.DownCopy(1)));
+        AssertBox(new[] { 0.4375f, 0, 0.4375f, 0.5625f, 0.875f, 0.5625f }, Assert.Single(Server.GetBlock(top).GetCollisionBoxes(Server, top)));
+
+        Assert.True(Place("zalmeno:heraldtable-north", new BlockPos(1, 0, 0), BlockFacing.UP));   // faces Ann: its second cell is north
+        var table = new BlockPos(1, 1, 0);
+        Assert.IsType<GameMultiblockPart>(Client.GetBlock(table.AddCopy(BlockFacing.NORTH)));
+        foreach (var cell in new[] { table, table.AddCopy(BlockFacing.NORTH) })
+            AssertBox(new[] { 0, 0, 0, 1, 0.9375f, 1 }, Assert.Single(Server.GetBlock(cell).GetSelectionBoxes(Server, cell)));
     }
 
     static void AssertBox(float[] want, Cuboidf box) => Assert.Equal(want, new[] { box.X1, box.Y1, box.Z1, box.X2, box.Y2, box.Z2 });

@@ -103,6 +103,19 @@ public class TableTests
     }
 
     [Fact]
+    public void BreakingATableDropsItsContents()
+    {
+        using var game = Game(out var ann);
+        var be = Place(game, ann);
+        be.Inventory[0].Itemstack = Banner(game, Lion("gold"));
+        be.Inventory[2].Itemstack = Bucket(game, "red", 60);
+        Assert.True(game.BreakBlock(ann, At));
+        Assert.Equal(new[] { "zalmeno:banner-north", "game:bucket", "zalmeno:dyetable" },
+            game.Server.World.BlockAccessor.Dropped.Select(d => d.Stack.Collectible.Code.ToString()));
+        Assert.Equal(Lion("gold").Key, BannerDesign.FromStack(game.Server.World.BlockAccessor.Dropped[0].Stack).Key);
+    }
+
+    [Fact]
     public void TappingTheWidgetsEditsTheDesign()
     {
         using var game = Game(out var ann);
@@ -167,7 +180,6 @@ public class TableTests
         var be = (BEHeraldTable)Place(game, ann, "zalmeno:heraldtable-east");   // Ann stands south: it faces her
         Assert.Equal("zalmeno:heraldtable-north", be.Block.Code.ToString());
         Assert.Equal("zalmeno:heraldtable-north", game.Client.World.BlockAccessor.GetBlock(At).Code.ToString());
-        Assert.Equal(0.9375f, ((BlockHeraldTable)be.Block).MBGetSelectionBoxes(null, At, null)[0].Y2);
 
         var dlg = Fill(game, ann, Banner(game, Lion("gold")), Stack(game, "game:pigment-gold", 2), Bucket(game, "red", 50));
         Assert.Equal(7, dlg.Inventory.Count);

@@ -1,7 +1,8 @@
 /*
  * Stand-in for part of the game engine's API (not the real engine): block entities and the
- * container bases the mod's tables derive from. The stand-in game sets Pos and Block, calls
- * Initialize and the other virtual methods; syncing, timers and saving are its work.
+ * container bases the mod's tables derive from (a broken container drops its contents). The
+ * stand-in game sets Pos and Block, calls Initialize and the other virtual methods; syncing,
+ * timers and saving are its work.
  */
 using System;
 using Vintagestory.API.Client;
@@ -48,6 +49,14 @@ namespace Vintagestory.GameContent
         {
             base.Initialize(api);
             Inventory.LateInitialize(InventoryClassName + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
+        }
+
+        // Breaking the block drops what the inventory holds at the block and leaves its slots empty.
+        public override void OnBlockBroken(IPlayer byPlayer)
+        {
+            base.OnBlockBroken(byPlayer);
+            for (int i = 0; i < Inventory.Count; i++)
+                if (Inventory[i].TakeOut(int.MaxValue) is { } stack) (Api.World as StandIn.GameWorld)?.BlockAccessor.Dropped.Add((stack, Pos.Copy()));
         }
 
         // The filled slots go into the tree under "inventory" by index; reading it back empties the others.

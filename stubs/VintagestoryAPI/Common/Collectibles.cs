@@ -2,8 +2,8 @@
  * Stand-in for part of the game engine's API (not the real engine): collectibles (CollectibleObject,
  * Block, Item), the stacks that carry them, the interaction types their virtual methods take, and
  * the liquid container base. The stand-in game sets the fields from the blocktypes/itemtypes JSON
- * and calls the virtual methods the mod overrides; engine behaviour beyond placing, dropping and
- * picking stays a plain default.
+ * and calls the virtual methods the mod overrides; engine behaviour beyond placing (a multiblock
+ * fills its other cells), dropping and picking stays a plain default.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -68,6 +68,9 @@ namespace Vintagestory.API.Common
         public bool[] SideSolid = new bool[6];
 
         internal bool Liquid;
+        // The block type's own boxes and multiblock body, where its JSON gives them.
+        internal Cuboidf[] SelectionBoxes, CollisionBoxes;
+        internal StandIn.GameMultiblock Multiblock;
 
         public virtual bool IsLiquid() => Liquid;
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea) => false;
@@ -78,7 +81,8 @@ namespace Vintagestory.API.Common
 
         public bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref string failureCode)
         {
-            if (world.BlockAccessor.GetBlock(blockSel.Position)?.Replaceable < 6000) { failureCode = "notreplaceable"; return false; }
+            if (world.BlockAccessor.GetBlock(blockSel.Position)?.Replaceable < 6000
+                || Multiblock?.Parts(blockSel.Position).Any(p => world.BlockAccessor.GetBlock(p.Pos)?.Replaceable < 6000) == true) { failureCode = "notreplaceable"; return false; }
             if (!world.Claims.TryAccess(byPlayer, blockSel.Position, EnumBlockAccessFlags.BuildOrBreak)) { failureCode = "claimed"; return false; }
             return true;
         }
@@ -86,6 +90,7 @@ namespace Vintagestory.API.Common
         public bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
         {
             world.BlockAccessor.SetBlock(Id, blockSel.Position);
+            Multiblock?.Fill(world, blockSel.Position);
             world.BlockAccessor.GetBlockEntity(blockSel.Position)?.OnBlockPlaced(byItemStack);
             return true;
         }
@@ -94,8 +99,8 @@ namespace Vintagestory.API.Common
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
         public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
         public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";
-        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => null;
-        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => null;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => null;
     }
 

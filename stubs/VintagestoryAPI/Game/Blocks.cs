@@ -2,14 +2,19 @@
  * The stand-in game (not the real game): the blocks of a world. Each side's GameBlockAccessor keeps
  * block ids and block entities in chunks of 32 cubed; a chunk is loaded (air where nothing was set)
  * until UnloadChunk. SetBlock replaces the cell's block entity (made from the block's EntityClass
- * and Initialized), mirrors a server change to the client world and tells the six neighbours; a
- * server entity's MarkDirty sends its tree to the client's entity. BreakBlock keeps what the block
- * drops. Also the host's calls for a player's placing, breaking and picking, the land claims
- * (shared by both sides, none at first), the sounds played and the client's in-game notices.
+ * and Initialized), mirrors a server change to the client world, marks a client cell for redrawing
+ * and tells the six neighbours; a server entity's MarkDirty sends its tree to the client's entity.
+ * BreakBlock keeps what the block drops. A multiblock (a block type's "Multiblock" behaviour: its
+ * size and controller cell, per type where they differ) fills its other cells with part blocks;
+ * replacing the controller clears them, and breaking a part breaks the controller. Also the host's
+ * calls for a player's placing, breaking and picking, the land claims (shared by both sides, none
+ * at first), the sounds played and the client's in-game notices.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -54,8 +59,9 @@ public partial class GameBlockAccessor : IBlockAccessor
         var chunk = Chunk(pos);
         if (chunk == null || chunk.Blocks.GetValueOrDefault(pos) == blockId) return;
         pos = pos.Copy();
-        var block = world.Blocks[blockId];
+        var (block, was) = (world.Blocks[blockId], GetBlock(pos));
         if (blockId == 0) chunk.Blocks.Remove(pos); else chunk.Blocks[pos] = blockId;
+        if (world.Side == EnumAppSide.Client) MarkBlockDirty(pos);
         if (chunk.Entities.Remove(pos, out var old)) old.OnBlockRemoved();
         if (block.EntityClass != null && world.Api.BlockEntityClasses.TryGetValue(block.EntityClass, out var type))
         {
@@ -65,6 +71,7 @@ public partial class GameBlockAccessor : IBlockAccessor
             be.Initialize(world.Api);
         }
         if (world.Side == EnumAppSide.Server) world.Api.Game.Client?.World.BlockAccessor.SetBlock(blockId, pos);
+        was.Multiblock?.Clear(this, pos);
         foreach (var face in BlockFacing.ALLFACES)
         {
             var n = pos.AddCopy(face);
@@ -77,6 +84,7 @@ public partial class GameBlockAccessor : IBlockAccessor
     {
         var block = GetBlock(pos);
         if (block.Id == 0) return;
+        if (block is GameMultiblockPart part) { BreakBlock(part.Controller(pos), byPlayer); return; }
         var drops = block.GetDrops(world, pos, byPlayer) ?? Array.Empty<ItemStack>();
         GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
         SetBlock(0, pos);
@@ -105,6 +113,67 @@ public partial class GameBlockAccessor : IBlockAccessor
         if (chunks.Remove(Key(pos), out var c)) foreach (var be in c.Entities.Values) be.OnBlockUnloaded();
     }
 
+}
+
+// A block type's multiblock body: Size cells with the controller at Controller; the cells come from
+// the corner below, north and west, so a controller at (0, 1, 0) of a 1x2x1 body has its part below.
+public record GameMultiblock(Vec3i Size, Vec3i Controller)
+{
+    // From the type's "Multiblock" behaviour: its "properties", or the first "propertiesByType" whose
+    // key (with * for any text) matches the block's code.
+    public static GameMultiblock From(JToken type, string code)
+    {
+        var b = type["behaviors"]?.FirstOrDefault(x => (string)x["name"] == "Multiblock");
+        var p = b?["propertiesByType"] is JObject byType
+            ? byType.Properties().FirstOrDefault(kv => Regex.IsMatch(code, "^" + Regex.Escape(kv.Name).Replace("\\*", ".*") + "$"))?.Value
+            : b?["properties"];
+        if (p == null) return null;
+        var c = p["cposition"];
+        return new GameMultiblock(new Vec3i((int?)p["sizex"] ?? 1, (int?)p["sizey"] ?? 1, (int?)p["sizez"] ?? 1),
+            new Vec3i((int?)c?["x"] ?? 0, (int?)c?["y"] ?? 0, (int?)c?["z"] ?? 0));
+    }
+
+    // Every other cell of the body whose controller is at ctrl, with the way back from it to ctrl.
+    public IEnumerable<(BlockPos Pos, Vec3i Back)> Parts(BlockPos ctrl)
+    {
+        for (int x = 0; x < Size.X; x++)
+            for (int y = 0; y < Size.Y; y++)
+                for (int z = 0; z < Size.Z; z++)
+                {
+                    var (dx, dy, dz) = (x - Controller.X, y - Controller.Y, z - Controller.Z);
+                    if (dx != 0 || dy != 0 || dz != 0) yield return (ctrl.AddCopy(dx, dy, dz), new Vec3i(-dx, -dy, -dz));
+                }
+    }
+
+    public void Fill(IWorldAccessor world, BlockPos ctrl)
+    {
+        foreach (var (pos, back) in Parts(ctrl)) world.BlockAccessor.SetBlock(world.GetBlock(GameMultiblockPart.CodeFor(back)).Id, pos);
+    }
+
+    // Only the parts that still lead back to ctrl.
+    public void Clear(GameBlockAccessor ba, BlockPos ctrl)
+    {
+        foreach (var (pos, _) in Parts(ctrl))
+            if (ba.GetBlock(pos) is GameMultiblockPart part && part.Controller(pos).Equals(ctrl)) ba.SetBlock(0, pos);
+    }
+}
+
+// The part block (game:multiblock-<dx>-<dy>-<dz>, each n2..p2) that fills a multiblock's other cells;
+// its variant is the way back to the controller. Its boxes are the controller's, asked through
+// IMultiBlockColSelBoxes with that offset, so a box in controller coordinates lands in this cell.
+public class GameMultiblockPart : Block
+{
+    public Vec3i Back => new(Num(Variant["dx"]), Num(Variant["dy"]), Num(Variant["dz"]));
+    public BlockPos Controller(BlockPos pos) => pos.AddCopy(Back.X, Back.Y, Back.Z);
+
+    static int Num(string state) => int.Parse(state.Replace('n', '-').TrimStart('p'));
+    static string State(int v) => v < 0 ? "n" + -v : v > 0 ? "p" + v : "0";
+    public static AssetLocation CodeFor(Vec3i back) => new("game", "multiblock-" + State(back.X) + "-" + State(back.Y) + "-" + State(back.Z));
+
+    IMultiBlockColSelBoxes Body(IBlockAccessor ba, BlockPos pos) => ba.GetBlock(Controller(pos)) as IMultiBlockColSelBoxes;
+    public override Cuboidf[] GetSelectionBoxes(IBlockAccessor ba, BlockPos pos) => Body(ba, pos)?.MBGetSelectionBoxes(ba, Controller(pos), Back);
+    public override Cuboidf[] GetCollisionBoxes(IBlockAccessor ba, BlockPos pos) => Body(ba, pos)?.MBGetCollisionBoxes(ba, Controller(pos), Back);
+    public override Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor ba, BlockPos pos) => GetCollisionBoxes(ba, pos);
 }
 
 public partial class GameWorld

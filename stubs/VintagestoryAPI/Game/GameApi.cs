@@ -25,7 +25,7 @@ public abstract partial class GameApi : ICoreAPI, IModLoader
     public GameLogger Logger { get; }
     public readonly List<ModSystem> Systems = new();
     public Dictionary<string, object> ObjectCache { get; } = new();
-    public readonly Dictionary<string, Type> BlockClasses = new() { ["LiquidContainer"] = typeof(GameLiquidContainer) }, BlockEntityClasses = new(), ItemClasses = new();
+    public readonly Dictionary<string, Type> BlockClasses = new() { ["LiquidContainer"] = typeof(GameLiquidContainer), ["Multiblock"] = typeof(GameMultiblockPart) }, BlockEntityClasses = new(), ItemClasses = new();
 
     protected GameApi(StandInGame game, EnumAppSide side)
     {

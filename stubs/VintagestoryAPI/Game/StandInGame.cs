@@ -18,6 +18,7 @@ using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 
 namespace StandIn;
 
@@ -75,7 +76,8 @@ public partial class StandInGame : IDisposable
     }
 
     // One collectible per combination of variant states, of the class registered under "class"; the
-    // list index is the id (blocks start after air, items at 1).
+    // list index is the id (blocks start after air, items at 1). A block also takes its type's boxes
+    // and multiblock body.
     void LoadTypes<T>(GameApi api, string folder, List<T> into, Dictionary<string, Type> classes) where T : CollectibleObject
     {
         foreach (var asset in Assets.All.Values.Where(a => a.Location.Path.StartsWith(folder) && a.Location.Path.EndsWith(".json"))
@@ -101,6 +103,9 @@ public partial class StandInGame : IDisposable
                     if ((bool?)json["sideSolid"] == true) Array.Fill(b.SideSolid, true);
                     b.Replaceable = (int?)json["replaceable"] ?? 0;
                     b.Liquid = (bool?)json["liquid"] == true;
+                    b.SelectionBoxes = json["selectionBox"]?.ToObject<Cuboidf>() is { } sel ? new[] { sel } : null;
+                    b.CollisionBoxes = json["collisionBox"]?.ToObject<Cuboidf>() is { } col ? new[] { col } : null;
+                    b.Multiblock = GameMultiblock.From(json, b.Code.Path);
                 }
                 if (c is Item item && json["textures"] is JToken tex) item.Textures = tex.ToObject<Dictionary<string, CompositeTexture>>();
                 into.Add(c);
