@@ -213,8 +213,9 @@ public class BEBanner : BlockEntity
 
     void DisposeAnimator(bool remesh)
     {
-        // Cleared first, whether run by the timer or called directly, so SetWave never unregisters
-        // a spent id.
+        // A pending disposal is cancelled, so it cannot later dispose an animator built after this
+        // one; cleared first, whether run by the timer or called directly.
+        if (disposeCallback != 0) UnregisterDelayedCallback(disposeCallback);
         disposeCallback = 0;
         if (animUtil == null) return;
         animUtil.Dispose();

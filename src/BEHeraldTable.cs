@@ -32,7 +32,7 @@ public class BEHeraldTable : BEDyeTable, ITexPositionSource
     /// <summary>
     /// Built in UpdateMeshes and only read in OnTesselation.
     /// </summary>
-    readonly List<MeshData> meshes = new();
+    List<MeshData> meshes = new();
 
     public BEHeraldTable() : base(6) { }
     public override string InventoryClassName => "lhheraldtable";
@@ -69,7 +69,8 @@ public class BEHeraldTable : BEDyeTable, ITexPositionSource
     void UpdateMeshes()
     {
         if (!(Api is ICoreClientAPI capi)) return;
-        meshes.Clear();
+        // Built apart and swapped in whole, so a tesselation running meanwhile sees the old set.
+        var meshes = new List<MeshData>();
 
         BannerComposer composer = ZalmeNoSystem.Composer;
         ItemStack stack = BannerSlot.Itemstack;
@@ -95,6 +96,7 @@ public class BEHeraldTable : BEDyeTable, ITexPositionSource
                 }
         }
         catch (Exception ex) { Api.Logger.Warning("[zalmeno] мастерская {0}: {1}", Pos, ex.Message); }
+        this.meshes = meshes;
     }
 
     public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tesselator)

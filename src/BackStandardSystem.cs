@@ -304,7 +304,9 @@ public class BackStandardSystem : ModSystem
         }
 
         // The opaque pass sets every standard shader uniform itself: white tint, no glow, damage
-        // or overlay.
+        // or overlay. The entity loop's own shader is stopped for the draw and put back after it.
+        var prev = render.CurrentActiveShader;
+        prev?.Stop();
         var prog = render.StandardShader;
         prog.Use();
         prog.Uniform("dontWarpVertices", 2);
@@ -334,5 +336,6 @@ public class BackStandardSystem : ModSystem
         render.GlEnableCullFace();
         // The shader is stopped once the mesh is drawn and culling restored.
         prog.Stop();
+        prev?.Use();
     }
 }

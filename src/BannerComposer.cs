@@ -176,12 +176,13 @@ public class BannerComposer
             foreach (var k in freed) idleSince.Remove(k);
             // Keys acquired again or pinned stay in the atlas.
             freed.RemoveAll(k => refs.ContainsKey(k) || pinned.Contains(k));
-        }
-        // Freeing runs outside the lock; a failure is logged and still counted.
-        foreach (var k in freed)
-        {
-            try { capi.BlockTextureAtlas.FreeTextureSpace(new AssetLocationAndSource(ComposedLoc(k))); }
-            catch (Exception e) { capi.Logger.Warning("[zalmeno] освобождение места в атласе {0}: {1}", k, e.Message); }
+            // Freeing runs inside the lock, so no key is acquired or pinned between the check and
+            // the free; a failure is logged and still counted.
+            foreach (var k in freed)
+            {
+                try { capi.BlockTextureAtlas.FreeTextureSpace(new AssetLocationAndSource(ComposedLoc(k))); }
+                catch (Exception e) { capi.Logger.Warning("[zalmeno] освобождение места в атласе {0}: {1}", k, e.Message); }
+            }
         }
         return freed.Count;
     }

@@ -106,6 +106,8 @@ public class BackStandardTests
         Assert.Null(render.CurrentActiveShader);
         Assert.Equal(render.CameraMatrixOriginf, ((GameShader)render.StandardShader).Uniforms["viewMatrix"]);
         Assert.True(render.ShadowShader.Uniforms.ContainsKey("mvpMatrix"));
+        // The second wearer's shape still finds the entity program in use.
+        Assert.True(render.EntityShader.Uniforms.ContainsKey("modelMatrix"));
 
         var worn = CharacterOf(game.Client.World.Player)[BackStandardSystem.SlotIndex].Itemstack;
         var info = game.Client.RenderStack(worn, EnumItemRenderTarget.Gui);

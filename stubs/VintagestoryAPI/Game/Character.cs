@@ -57,14 +57,21 @@ public partial class StandInGame
         return dialog;
     }
 
-    // Every player's shape, in the shadow pass with the shadow program in use, then in the opaque pass.
+    // Every player's shape, in the shadow pass with the shadow program in use, then in the opaque pass
+    // with the entity program in use, which takes each shape's model matrix before it is drawn.
     public void RenderFrame(float dt)
     {
         var render = Client.Renderer;
         render.ShadowShader.Use();
         foreach (var p in Client.World.Players) p.ShapeRenderer.DoRender3DOpaque(dt, true);
         render.ShadowShader.Stop();
-        foreach (var p in Client.World.Players) p.ShapeRenderer.DoRender3DOpaque(dt, false);
+        render.EntityShader.Use();
+        foreach (var p in Client.World.Players)
+        {
+            render.EntityShader.UniformMatrix("modelMatrix", p.ShapeRenderer.ModelMat);
+            p.ShapeRenderer.DoRender3DOpaque(dt, false);
+        }
+        render.EntityShader.Stop();
     }
 }
 
@@ -72,6 +79,8 @@ public partial class GameRender
 {
     GameShader shadowShader;
     public GameShader ShadowShader => shadowShader ??= new GameShader(this);
+    GameShader entityShader;
+    public GameShader EntityShader => entityShader ??= new GameShader(this);
 }
 
 public partial class GamePlayer
