@@ -207,7 +207,7 @@ public class ArmsRegistry
         var list = JsonConvert.DeserializeObject<List<ArmsRecord>>(json);
         if (list == null) return r;
         foreach (var rec in list)
-            if (rec is { Print: { } p, OwnerUid: { } uid })
+            if (rec is { Print: { } p, OwnerUid: not null })
             {
                 // Запись из файла проходит ту же чистку имени, что и вписанная командой.
                 rec.Trusted ??= new(); rec.Name = CleanName(rec.Name) ?? "?";
@@ -309,7 +309,7 @@ public class ArmsRegistrySystem : ModSystem
     {
         // Only a BlockBanner stack with a stored design counts; the block's DesignOf supplies the
         // design whose Fingerprint is looked up.
-        var stack = (p as IPlayer)?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
+        var stack = p?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
         if (stack?.Block is not BlockBanner b || !BannerDesign.HasDesign(stack)) return null;
         return b.DesignOf(stack);
     }
@@ -435,7 +435,7 @@ public class ArmsRegistrySystem : ModSystem
         var who = a[0] as string;
         // Онлайн — по нику в регистре игры; не в сети — по тому, как вошёл последний раз.
         string uid = null, name = who;
-        if (((IWorldAccessor)sapi.World).AllOnlinePlayers.FirstOrDefault(x => string.Equals(x.PlayerName, who, StringComparison.OrdinalIgnoreCase)) is { } on_)
+        if (sapi.World.AllOnlinePlayers.FirstOrDefault(x => string.Equals(x.PlayerName, who, StringComparison.OrdinalIgnoreCase)) is { } on_)
         { uid = on_.PlayerUID; name = on_.PlayerName; }
         else if (sapi.PlayerData.GetPlayerDataByLastKnownName(who) is { } pd)
         { uid = pd.PlayerUID; name = pd.LastKnownPlayername ?? who; }

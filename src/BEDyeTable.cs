@@ -7,7 +7,6 @@
  * asks Dyeing for a plan, and only on an Ok plan consumes dye and rewrites the banner stack.
  */
 using System;
-using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -44,7 +43,7 @@ public class BEDyeTable : BlockEntityOpenableContainer
     {
         inventory = new InventoryGeneric(1 + palette, null, null, (id, inv) => id == 0
             ? new ItemSlotBanner(inv)
-            : (ItemSlot)new ItemSlotDye(inv));
+            : new ItemSlotDye(inv));
     }
 
     public ItemSlot BannerSlot => inventory[0];

@@ -13,7 +13,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
-using LHCore;
 
 namespace SyriRex;
 

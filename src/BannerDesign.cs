@@ -8,7 +8,6 @@
  * assembles readable text from lang keys. BannerLayerMap records which layer covers each rendered
  * pixel.
  */
-using System;
 using System.Collections.Generic;
 using System.Text;
 using Vintagestory.API.Common;

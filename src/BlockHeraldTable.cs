@@ -5,7 +5,6 @@
  * in place of this block when such a variant exists.
  */
 using System;
-using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;

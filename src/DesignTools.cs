@@ -4,7 +4,6 @@
  * shared for the whole session: SavedDesigns.Load fills it once, and Store replaces it.
  */
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

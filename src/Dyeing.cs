@@ -7,13 +7,11 @@
  * inventory is always skipped, so palette indexes start at 1.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.GameContent;
-using LHCore;
 
 namespace SyriRex;
 
@@ -46,9 +44,9 @@ public static class Dyeing
         ColorsConfig colors = ZalmeNoSystem.Colors;
         if (colors == null) return null;
 
-        if (stack.Collectible is BlockLiquidContainerBase)
+        if (stack.Collectible is BlockLiquidContainerBase container)
         {
-            ItemStack content = ((BlockLiquidContainerBase)stack.Collectible).GetContent(stack);
+            ItemStack content = container.GetContent(stack);
             if (content == null || !colors.Sources.TryGetValue(content.Collectible.Code.ToString(), out string liquid)) return null;
             // Content without containable props falls back to 100 items per litre.
             int per = ItemsPerLayer(BlockLiquidContainerBase.GetContainableProps(content)?.ItemsPerLitre ?? 100f);
@@ -201,9 +199,8 @@ public static class Dyeing
                 // items per layer of its current content, the same rate PaintIn used to count
                 // them.
                 if (paint.Value.Solid) slot.TakeOut(take);
-                else if (slot.Itemstack.Collectible is BlockLiquidContainerBase)
+                else if (slot.Itemstack.Collectible is BlockLiquidContainerBase can)
                 {
-                    var can = (BlockLiquidContainerBase)slot.Itemstack.Collectible;
                     can.TryTakeContent(slot.Itemstack, take * ItemsPerLayer(BlockLiquidContainerBase.GetContainableProps(can.GetContent(slot.Itemstack))?.ItemsPerLitre ?? 100f));
                 }
                 slot.MarkDirty();

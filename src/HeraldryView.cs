@@ -502,7 +502,7 @@ public class HeraldryView : IDisposable
             {
                 Sfx.Toggle();
                 Change(d => d.Mirror = !d.Mirror);
-            }, (float)Math.Floor(116d), Lang.Get("zalmeno:gui-mirror-hint")));
+            }, 116, Lang.Get("zalmeno:gui-mirror-hint")));
         }
         // Layer 5 offers the charge style only when layer 2 is empty, so the style control appears
         // once.
@@ -546,7 +546,7 @@ public class HeraldryView : IDisposable
     private Widget PatternGrid()
     {
         // Starts from the configured codes for the selected layer.
-        var codes = (IEnumerable<string>)ZalmeNoSystem.Patterns.Layer(Sel);
+        IEnumerable<string> codes = ZalmeNoSystem.Patterns.Layer(Sel);
         // A size with a fixed cut allows only the field's current pattern.
         if (Sel == 0 && Size.Cut is not null)
             codes = new List<string> { Target.Pattern[0] };

@@ -8,7 +8,6 @@
  * texture source sends the banner and trim codes to the composer and all other codes to the item's
  * own textures.
  */
-using System.Collections.Generic;
 using System.Text;
 using LHCore.Ui;
 using Vintagestory.API.Client;
