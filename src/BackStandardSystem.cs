@@ -133,7 +133,7 @@ public class BackStandardSystem : ModSystem
             // Keyed by the icon name passed to AddItemSlotGrid below; the SVG is loaded on first
             // draw and retried while it has no data, and nothing is drawn unless the Cairo target
             // is an image surface.
-            api.Gui.Icons.CustomIcons["lhbackstandard"] = (ctx, x, y, w, h, rgba) =>
+            api.Gui.Icons.CustomIcons[ItemSlotBackStandard.Icon] = (ctx, x, y, w, h, rgba) =>
             {
                 if (svg?.Data == null) svg = api.Assets.TryGet(loc);
                 if (svg?.Data == null || ctx.GetTarget() is not Cairo.ImageSurface s) return;
@@ -215,7 +215,7 @@ public class BackStandardSystem : ModSystem
             // inset's bottom.
             var b = ElementBounds.Fixed(r.fixedX + (r.fixedWidth - sz) / 2.0 - pad,
                 r.fixedY + r.fixedHeight + 6, sz + 2 * pad, sz + 2 * pad);
-            compo.AddItemSlotGrid(inv, send, 1, new[] { SlotIndex }, b, "lhbackstandard");
+            compo.AddItemSlotGrid(inv, send, 1, new[] { SlotIndex }, b, ItemSlotBackStandard.Icon);
         }
         catch (Exception e)
         {

@@ -84,7 +84,7 @@ public class BannerComposer
 
     /// <summary>Пиксельный буфер щита, не текстура.</summary>
     public int[] Compose(BannerDesign d, string sizeCode) => Painter.Compose(d, sizeCode, Size(sizeCode));
-    public BannerLayerMap LayerMap(BannerDesign d, string sizeCode, int layers = 0b111111)
+    public BannerLayerMap LayerMap(BannerDesign d, string sizeCode, int layers = BannerLayerMap.AllLayers)
         => Painter.LayerMap(d, sizeCode, Size(sizeCode), layers);
 
     /// <summary>
@@ -296,7 +296,7 @@ public class BannerTextureSource : ITexPositionSource
                 if (textureCode == "banner") return composer.BannerTexPos(design, sizeCode);
                 // The trim follows the detail colour when the detail layer is present, otherwise
                 // null, which becomes "plain".
-                if (textureCode == "trim") return composer.TrimTexPos(design.HasLayer(3) ? design.DrawColor(3) : null);
+                if (textureCode == "trim") return composer.TrimTexPos(design.HasLayer(BannerDesign.Detail) ? design.DrawColor(BannerDesign.Detail) : null);
             }
             return blockSource[textureCode];   // остальные текстуры — от блока
         }

@@ -253,7 +253,7 @@ namespace SyriRex
                 if (Pattern[i] == null || !list.Contains(Pattern[i])) Pattern[i] = list[0];
                 // Unknown colour codes are cleared only once the colour config is loaded.
                 if (Color[i] != null && colCfg != null && !colCfg.Colors.ContainsKey(Color[i])) Color[i] = null;
-                if (!HasLayer(i) && i > 0) Color[i] = null;  // an absent layer carries no tincture
+                if (!HasLayer(i) && i != Field) Color[i] = null;  // an absent layer carries no tincture
             }
             // The field always ends with a concrete colour.
             if (Color[Field] == null) Color[Field] = Plain;

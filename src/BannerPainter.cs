@@ -140,18 +140,18 @@ public class BannerPainter
         var pixels = new int[W * H];
         var cloth = Canvas(root + "cloth", W, H);
         // A cut set in the size definition overrides the code in pattern slot 0.
-        var cut = Canvas(root + "cut/" + (s.Cut ?? d.Pattern[0]), W, H);
-        var div = d.HasLayer(1) ? Lined(root + "division/", d, 1, W, H) : null;
-        var ord = d.HasLayer(4) ? Lined(root + "ordinary/", d, 4, W, H) : null;
-        var dia = d.Diaper != "none" ? Canvas(root + "diaper/" + d.Diaper, W, H) : null;
+        var cut = Canvas(root + "cut/" + (s.Cut ?? d.Pattern[BannerDesign.Field]), W, H);
+        var div = d.HasLayer(BannerDesign.Division) ? Lined(root + "division/", d, BannerDesign.Division, W, H) : null;
+        var ord = d.HasLayer(BannerDesign.Ordinary) ? Lined(root + "ordinary/", d, BannerDesign.Ordinary, W, H) : null;
+        var dia = d.Diaper != BannerDesign.None ? Canvas(root + "diaper/" + d.Diaper, W, H) : null;
         // The detail mask is chosen per cut: its name joins the detail code and the cut code with
         // a hyphen.
-        var det = d.HasLayer(3) ? Canvas(root + "detail/" + d.Pattern[3] + "-" + (s.Cut ?? d.Pattern[0]), W, H) : null;
+        var det = d.HasLayer(BannerDesign.Detail) ? Canvas(root + "detail/" + d.Pattern[BannerDesign.Detail] + "-" + (s.Cut ?? d.Pattern[BannerDesign.Field]), W, H) : null;
 
         // Charges and the mark are not full-texture masks; they are stamped at positions into
         // coverage (nonzero) and shade (mask red) buffers.
         int[] charge = null, chargeShade = null, mark = null, markShade = null;
-        if (d.HasLayer(2))
+        if (d.HasLayer(BannerDesign.Charge))
         {
             charge = new int[W * H];
             chargeShade = new int[W * H];
@@ -163,8 +163,8 @@ public class BannerPainter
                 var ox = 0; var oy = 0;
                 if (frame != slot.Frame)   // другая рамка центрируется в месте прежней
                 {
-                    var old = Mask(d.ChargeDir + "/" + slot.Frame + "/" + d.Pattern[2]);
-                    var cur = Mask(d.ChargeDir + "/" + frame + "/" + d.Pattern[2]);
+                    var old = Mask(d.ChargeDir + "/" + slot.Frame + "/" + d.Pattern[BannerDesign.Charge]);
+                    var cur = Mask(d.ChargeDir + "/" + frame + "/" + d.Pattern[BannerDesign.Charge]);
                     // The offsets centre the replacement frame on the old one; e.g. old 48×56 and
                     // new 96×112 give ox −24 and oy −28, and FloorHalf turns −3 into −2 rather
                     // than −1.
@@ -172,23 +172,23 @@ public class BannerPainter
                 }
                 // Slots are stamped in order and later ones overwrite overlaps; Mirror flips every
                 // charge horizontally.
-                Blit(charge, chargeShade, W, H, d.ChargeDir + "/" + frame + "/" + d.Pattern[2], slot.X + ox, slot.Y + oy, d.Mirror);
+                Blit(charge, chargeShade, W, H, d.ChargeDir + "/" + frame + "/" + d.Pattern[BannerDesign.Charge], slot.X + ox, slot.Y + oy, d.Mirror);
             }
         }
-        if (d.HasLayer(5))
+        if (d.HasLayer(BannerDesign.Mark))
         {
             mark = new int[W * H];
             markShade = new int[W * H];
             var spot = s.MarkAt(d.MarkPos);
             // The mark is never mirrored.
-            Blit(mark, markShade, W, H, d.ChargeDir + "/" + spot.Frame + "/" + d.Pattern[5], spot.X, spot.Y);
+            Blit(mark, markShade, W, H, d.ChargeDir + "/" + spot.Frame + "/" + d.Pattern[BannerDesign.Mark], spot.X, spot.Y);
         }
 
         // Six tincture slots indexed by layer number as the pixel loop uses them: 0 field, 1
         // division, 2 charge, 3 detail, 4 ordinary, 5 mark.
-        var rgb = new int[6][];
-        var metal = new bool[6];
-        for (int i = 0; i < 6; i++)
+        var rgb = new int[BannerDesign.Layers][];
+        var metal = new bool[BannerDesign.Layers];
+        for (int i = 0; i < BannerDesign.Layers; i++)
         {
             rgb[i] = Rgb(d.DrawColor(i));
             metal[i] = IsMetal(d.DrawColor(i));
@@ -206,7 +206,7 @@ public class BannerPainter
                 // k carries cloth brightness into every layer on this pixel and each layer's red
                 // multiplies it; cloth 180 and division 220 give 0.9 × 1.1 = 0.99.
                 float k = ground / 200f;
-                Paint(rgb[0], metal[0], k, x, y, ref r, ref g, ref b);
+                Paint(rgb[BannerDesign.Field], metal[BannerDesign.Field], k, x, y, ref r, ref g, ref b);
                 if (dia != null && A(dia[p]))   // рисунок затемняет саму обивку
                 {
                     // Diaper red/200 scales only the field colour, and since later Paint calls
@@ -215,13 +215,13 @@ public class BannerPainter
                     r *= t; g *= t; b *= t;
                 }
                 if (div != null && A(div[p]))
-                    Paint(rgb[1], metal[1], k * R(div[p]) / 200f, x, y, ref r, ref g, ref b);
+                    Paint(rgb[BannerDesign.Division], metal[BannerDesign.Division], k * R(div[p]) / 200f, x, y, ref r, ref g, ref b);
                 if (ord != null && A(ord[p]))
-                    Paint(rgb[4], metal[4], k * R(ord[p]) / 200f, x, y, ref r, ref g, ref b);
+                    Paint(rgb[BannerDesign.Ordinary], metal[BannerDesign.Ordinary], k * R(ord[p]) / 200f, x, y, ref r, ref g, ref b);
                 if (charge != null && charge[p] != 0)
-                    Paint(rgb[2], metal[2], k * chargeShade[p] / 200f, x, y, ref r, ref g, ref b);
+                    Paint(rgb[BannerDesign.Charge], metal[BannerDesign.Charge], k * chargeShade[p] / 200f, x, y, ref r, ref g, ref b);
                 if (mark != null && mark[p] != 0)
-                    Paint(rgb[5], metal[5], k * markShade[p] / 200f, x, y, ref r, ref g, ref b);
+                    Paint(rgb[BannerDesign.Mark], metal[BannerDesign.Mark], k * markShade[p] / 200f, x, y, ref r, ref g, ref b);
                 any = true;
             }
             // детали кладутся поверх всего
@@ -230,7 +230,7 @@ public class BannerPainter
                 // Detail also paints off the cloth or outside the cut, and there it uses neutral
                 // brightness because the cloth value does not apply.
                 float k = (any ? ground : Base) / 200f * (R(det[p]) / 200f);
-                Paint(rgb[3], metal[3], k, x, y, ref r, ref g, ref b);
+                Paint(rgb[BannerDesign.Detail], metal[BannerDesign.Detail], k, x, y, ref r, ref g, ref b);
                 any = true;
             }
             // Channels are clamped to 0..255 under full alpha.
@@ -242,21 +242,21 @@ public class BannerPainter
     /// <summary>
     /// Какой слой владеет каждым пикселем и с какой тенью; строится из масок, а не из готовых пикселей.
     /// </summary>
-    public BannerLayerMap LayerMap(BannerDesign d, string sizeCode, SizeDef s, int layers = 0b111111)
+    public BannerLayerMap LayerMap(BannerDesign d, string sizeCode, SizeDef s, int layers = BannerLayerMap.AllLayers)
     {
-        // Bit n of layers enables layer n, and the default 0b111111 enables all six; cloth and cut
+        // Bit n of layers enables layer n, and the default AllLayers enables all six; cloth and cut
         // always apply, and the diaper has no layer number and is not recorded.
         bool On(int layer) => (layers >> layer & 1) != 0 && d.HasLayer(layer);
         int W = s.TexW, H = s.TexH;
         string root = sizeCode + "/";
         var cloth = Canvas(root + "cloth", W, H);
-        var cut = Canvas(root + "cut/" + (s.Cut ?? d.Pattern[0]), W, H);
-        var div = On(1) ? Lined(root + "division/", d, 1, W, H) : null;
-        var ord = On(4) ? Lined(root + "ordinary/", d, 4, W, H) : null;
-        var det = On(3) ? Canvas(root + "detail/" + d.Pattern[3] + "-" + (s.Cut ?? d.Pattern[0]), W, H) : null;
+        var cut = Canvas(root + "cut/" + (s.Cut ?? d.Pattern[BannerDesign.Field]), W, H);
+        var div = On(BannerDesign.Division) ? Lined(root + "division/", d, BannerDesign.Division, W, H) : null;
+        var ord = On(BannerDesign.Ordinary) ? Lined(root + "ordinary/", d, BannerDesign.Ordinary, W, H) : null;
+        var det = On(BannerDesign.Detail) ? Canvas(root + "detail/" + d.Pattern[BannerDesign.Detail] + "-" + (s.Cut ?? d.Pattern[BannerDesign.Field]), W, H) : null;
 
         int[] charge = null, chargeShade = null, mark = null, markShade = null;
-        if (On(2))
+        if (On(BannerDesign.Charge))
         {
             charge = new int[W * H]; chargeShade = new int[W * H];
             foreach (var slot in s.SlotsFor(d.Arrangement))
@@ -265,18 +265,18 @@ public class BannerPainter
                 var ox = 0; var oy = 0;
                 if (frame != slot.Frame)
                 {
-                    var old = Mask(d.ChargeDir + "/" + slot.Frame + "/" + d.Pattern[2]);
-                    var cur = Mask(d.ChargeDir + "/" + frame + "/" + d.Pattern[2]);
+                    var old = Mask(d.ChargeDir + "/" + slot.Frame + "/" + d.Pattern[BannerDesign.Charge]);
+                    var cur = Mask(d.ChargeDir + "/" + frame + "/" + d.Pattern[BannerDesign.Charge]);
                     if (old != null && cur != null) { ox = FloorHalf(old.Value.w - cur.Value.w); oy = FloorHalf(old.Value.h - cur.Value.h); }
                 }
-                Blit(charge, chargeShade, W, H, d.ChargeDir + "/" + frame + "/" + d.Pattern[2], slot.X + ox, slot.Y + oy, d.Mirror);
+                Blit(charge, chargeShade, W, H, d.ChargeDir + "/" + frame + "/" + d.Pattern[BannerDesign.Charge], slot.X + ox, slot.Y + oy, d.Mirror);
             }
         }
-        if (On(5))
+        if (On(BannerDesign.Mark))
         {
             mark = new int[W * H]; markShade = new int[W * H];
             var spot = s.MarkAt(d.MarkPos);
-            Blit(mark, markShade, W, H, d.ChargeDir + "/" + spot.Frame + "/" + d.Pattern[5], spot.X, spot.Y);
+            Blit(mark, markShade, W, H, d.ChargeDir + "/" + spot.Frame + "/" + d.Pattern[BannerDesign.Mark], spot.X, spot.Y);
         }
 
         var map = new BannerLayerMap { W = W, H = H, Layer = new sbyte[W * H], Shade = new byte[W * H] };
@@ -284,21 +284,21 @@ public class BannerPainter
         {
             bool covered = cloth == null || A(cloth[p]);
             // −1 marks pixels outside the cloth or cut that no detail covers.
-            int l = -1;
+            int l = BannerLayerMap.Outside;
             // The field keeps the neutral 200 rather than the cloth red; only division, ordinary,
             // charge, mark and detail record their own shade.
             int shade = Base;
             if (covered && (cut == null || A(cut[p])))
             {
-                l = 0;
+                l = BannerDesign.Field;
                 // Same priority as Compose: later checks overwrite, so mark beats charge, charge
                 // beats ordinary, ordinary beats division.
-                if (div != null && A(div[p])) { l = 1; shade = R(div[p]); }
-                if (ord != null && A(ord[p])) { l = 4; shade = R(ord[p]); }
-                if (charge != null && charge[p] != 0) { l = 2; shade = chargeShade[p]; }
-                if (mark != null && mark[p] != 0) { l = 5; shade = markShade[p]; }
+                if (div != null && A(div[p])) { l = BannerDesign.Division; shade = R(div[p]); }
+                if (ord != null && A(ord[p])) { l = BannerDesign.Ordinary; shade = R(ord[p]); }
+                if (charge != null && charge[p] != 0) { l = BannerDesign.Charge; shade = chargeShade[p]; }
+                if (mark != null && mark[p] != 0) { l = BannerDesign.Mark; shade = markShade[p]; }
             }
-            if (det != null && A(det[p])) { l = 3; shade = R(det[p]); }   // детали поверх всего
+            if (det != null && A(det[p])) { l = BannerDesign.Detail; shade = R(det[p]); }   // детали поверх всего
             map.Layer[p] = (sbyte)l;
             // Shade is clamped to byte range before storing.
             map.Shade[p] = (byte)Math.Clamp(shade, 0, 255);
@@ -327,7 +327,7 @@ public class BannerPainter
     private int[] Lined(string dir, BannerDesign d, int layer, int W, int H)
     {
         string pattern = d.Pattern[layer];
-        if (d.Line[layer] != "straight")
+        if (d.Line[layer] != BannerDesign.Straight)
         {
             var lined = Canvas(dir + pattern + "-" + d.Line[layer], W, H);
             if (lined != null) return lined;

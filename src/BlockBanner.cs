@@ -379,7 +379,7 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
         // A null player passes a null UID and the admin flag for null, and MayUse decides whether
         // that is allowed.
         if (ArmsRegistry.MayUse(rec, player?.PlayerUID, ArmsRegistry.IsAdmin(player))) return;
-        st.Attributes.RemoveAttribute("lhbanner");                  // arms not allowed: the result is blank
+        st.Attributes.RemoveAttribute(BannerDesign.AttrKey);                  // arms not allowed: the result is blank
         if (api is ICoreClientAPI ca) LHNotice.Show(ca, "zalmeno-armsforeign", ArmsRegistry.DenyText(rec));
     }
 
@@ -390,7 +390,7 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
         var d = BannerDesign.FromStack(stack);
         // A design-less stack takes the format's own cut as its first pattern entry, so plain
         // banners of a cut format still show that cut.
-        if (!BannerDesign.HasDesign(stack) && Format.Cut != null) d.Pattern[0] = Format.Cut;
+        if (!BannerDesign.HasDesign(stack) && Format.Cut != null) d.Pattern[BannerDesign.Field] = Format.Cut;
         // Sanitized against this block's Size, so one stack can yield different designs under
         // blocks of different sizes.
         d.Sanitize(Size);
@@ -402,7 +402,7 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
     /// not rebuild the design and its key.</summary>
     RenderKey RenderKeyOf(ItemStack stack)
     {
-        var attrs = stack?.Attributes?["lhbanner"];          // no design: the shared plain key
+        var attrs = stack?.Attributes?[BannerDesign.AttrKey];          // no design: the shared plain key
         if (attrs == null) return plainKey ??= MakeKey(stack);
         // Keyed by the tree object, checked against this block's id.
         if (renderKeys.TryGetValue(attrs, out var hit) && hit.BlockId == Id) return hit;

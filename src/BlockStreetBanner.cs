@@ -234,7 +234,7 @@ namespace SyriRex
             try
             {
                 // The span is modelled along +Z from this cell and turned by the block's RotY.
-                var shape = JsonUtil.FromString<Shape>(SpanShapeJson(block.Size, Len, Design.HasLayer(3)));
+                var shape = JsonUtil.FromString<Shape>(SpanShapeJson(block.Size, Len, Design.HasLayer(BannerDesign.Detail)));
                 capi.Tesselator.TesselateShape("lhstreetbanner", shape, out MeshData span,
                     new BannerTextureSource(capi, block, Design), new Vec3f(0, block.RotY, 0));
                 BlockBanner.SetNoCull(span);

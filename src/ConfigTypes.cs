@@ -39,16 +39,16 @@ namespace SyriRex
         {
             switch (i)
             {
-                case 0:
-                    return Cuts;       // FIELD
+                case BannerDesign.Field:
+                    return Cuts;
 
-                case 1:
-                    return Divisions;  // DIVISION
+                case BannerDesign.Division:
+                    return Divisions;
 
-                case 4:
-                    return Ordinaries; // ORDINARY
+                case BannerDesign.Ordinary:
+                    return Ordinaries;
 
-                case 3:
+                case BannerDesign.Detail:
                     return Details;
 
                 default:

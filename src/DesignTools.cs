@@ -31,7 +31,7 @@ namespace SyriRex
             // Only the first six entries are read. A shorter array leaves the BannerDesign
             // defaults in place, and a null pattern entry keeps its default, while colour entries
             // are copied as they are.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < BannerDesign.Layers; i++)
             {
                 if (i < P.Length && P[i] != null) d.Pattern[i] = P[i];
                 if (i < C.Length) d.Color[i] = C[i];
@@ -39,7 +39,7 @@ namespace SyriRex
             // Fields missing from the JSON come back null and fall back to fixed defaults before
             // Sanitize runs.
             d.Arrangement = A ?? "one"; d.Finial = F ?? "spear";
-            if (L != null) for (int i = 0; i < 6 && i < L.Length; i++) d.Line[i] = L[i] ?? "straight";
+            if (L != null) for (int i = 0; i < BannerDesign.Layers && i < L.Length; i++) d.Line[i] = L[i] ?? "straight";
             d.Diaper = D ?? "none"; d.ChargeSize = Z ?? "normal"; d.Mirror = M; d.ChargeStyle = CS ?? "sew"; d.MarkPos = MP ?? "canton";
             d.Sanitize();
             return d;

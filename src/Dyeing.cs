@@ -138,25 +138,25 @@ public static class Dyeing
 
         // Layer 0 is the field and layers 1 to 5 are optional. A layer the result lacks has its
         // colour cleared and costs nothing.
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < BannerDesign.Layers; i++)
         {
-            if (i != 0 && !result.HasLayer(i)) { result.Color[i] = null; continue; }
+            if (i != BannerDesign.Field && !result.HasLayer(i)) { result.Color[i] = null; continue; }
 
             // A layer counts as changed when its colour differs or it is newly added; pattern,
             // arrangement (layer 2 only) and the line group below are further reasons. Each
             // changed layer costs exactly one unit of its colour, however many reasons apply.
-            bool byColor   = result.Color[i] != current.Color[i] || (i != 0 && !current.HasLayer(i));
-            bool byPattern = i != 0 && result.Pattern[i] != current.Pattern[i];
-            bool byArrange = i == 2  && result.Arrangement != current.Arrangement;
+            bool byColor   = result.Color[i] != current.Color[i] || (i != BannerDesign.Field && !current.HasLayer(i));
+            bool byPattern = i != BannerDesign.Field && result.Pattern[i] != current.Pattern[i];
+            bool byArrange = i == BannerDesign.Charge && result.Arrangement != current.Arrangement;
             // Смена линии, узора поля, фигуры или метки тоже перекрашивает слой.
             bool byLine    = result.Line[i] != current.Line[i]
-                          || (i == 0 && result.Diaper != current.Diaper)
-                          || (i == 2 && (result.ChargeSize != current.ChargeSize || result.Mirror != current.Mirror))
-                          || ((i == 2 || i == 5) && result.ChargeStyle != current.ChargeStyle)
-                          || (i == 5             && result.MarkPos  != current.MarkPos);
+                          || (i == BannerDesign.Field && result.Diaper != current.Diaper)
+                          || (i == BannerDesign.Charge && (result.ChargeSize != current.ChargeSize || result.Mirror != current.Mirror))
+                          || ((i == BannerDesign.Charge || i == BannerDesign.Mark) && result.ChargeStyle != current.ChargeStyle)
+                          || (i == BannerDesign.Mark && result.MarkPos != current.MarkPos);
             if (!(byColor || byPattern || byArrange || byLine)) continue;
             // Простой холст без смены линии не перекрашивается.
-            if (i == 0 && !byLine && result.DrawColor(i) == "plain") continue;
+            if (i == BannerDesign.Field && !byLine && result.DrawColor(i) == BannerDesign.Plain) continue;
 
             r.Painted.Add(i);
             // A painted layer without a colour cannot be priced, so it is marked missing at once

@@ -40,7 +40,7 @@ public class GuiDialogHeraldry : LhBlockDialog
             OnApply = d =>
             {
                 // An emptied frame stays with the client.
-                if (!Inventory[0].Empty) capi.Network.SendBlockEntityPacket(BlockEntityPos, 2001, BEDyeTable.Serialize(d));
+                if (!Inventory[0].Empty) capi.Network.SendBlockEntityPacket(BlockEntityPos, BEDyeTable.PacketApply, BEDyeTable.Serialize(d));
             },
             FromHand = () =>
             {

@@ -59,7 +59,7 @@ public class HeraldryView : IDisposable
     /// Index of the selected layer, 0 being the field; the code gives 1 and 4 line options, 2 and 5
     /// figure options and 3 details.
     /// </summary>
-    public int Sel = 2;
+    public int Sel = BannerDesign.Charge;
     public bool FigureTiles = true;
     /// <summary>
     /// Slot 0 is drawn beside the banner name, slots 1 to PaletteSlots in the palette wrap.
@@ -312,7 +312,7 @@ public class HeraldryView : IDisposable
             tabs,
             new ScrollWell(SavedTab ? SavedGrid() : PatternGrid(), pick, 300),
             W.Gap(4),
-            Head(Sel == 0
+            Head(Sel == BannerDesign.Field
                 ? Lang.Get("zalmeno:gui-colors-field")
                 : Lang.Get("zalmeno:gui-colors", BannerDesign.LayerName(Sel)), 380),
             ColorRow(),
@@ -476,20 +476,20 @@ public class HeraldryView : IDisposable
         var s = Sel;
 
         // The diaper is offered for the field only when there is more than one to choose from.
-        if (s == 0 && cfg.Diapers.Count > 1)
+        if (s == BannerDesign.Field && cfg.Diapers.Count > 1)
         {
             Heading(o, "zalmeno:gui-diaper");
             o.Add(Choices(cfg.Diapers, BannerDesign.DiaperName, Target.Diaper, (d, c) => d.Diaper = c));
         }
         // Line styles appear only for layers 1 and 4, and only when their current pattern takes
         // lines.
-        if ((s == 1 || s == 4) &&
+        if ((s == BannerDesign.Division || s == BannerDesign.Ordinary) &&
             Target.HasLayer(s) && BannerDesign.HasLines(s, Target.Pattern[s]))
         {
             Heading(o, "zalmeno:gui-line");
             o.Add(Choices(cfg.Lines, BannerDesign.LineName, Target.Line[s], (d, c) => d.Line[s] = c));
         }
-        if (s == 2 && Target.HasLayer(s))
+        if (s == BannerDesign.Charge && Target.HasLayer(s))
         {
             Heading(o, "zalmeno:gui-arrangement");
             // Only arrangements the current size supports are offered.
@@ -506,11 +506,11 @@ public class HeraldryView : IDisposable
         }
         // Layer 5 offers the charge style only when layer 2 is empty, so the style control appears
         // once.
-        if (s == 5 && Target.HasLayer(s) && !Target.HasLayer(2))
+        if (s == BannerDesign.Mark && Target.HasLayer(s) && !Target.HasLayer(BannerDesign.Charge))
         {
             AddStyle(o);
         }
-        if (s == 5 && Target.HasLayer(s) && cfg.MarkPositions.Count > 1)
+        if (s == BannerDesign.Mark && Target.HasLayer(s) && cfg.MarkPositions.Count > 1)
         {
             Heading(o, "zalmeno:gui-markpos");
             o.Add(Choices(cfg.MarkPositions, BannerDesign.MarkPosName, Target.MarkPos,
@@ -537,7 +537,7 @@ public class HeraldryView : IDisposable
     private string PatternName(int i, string code)
     {
         // A size with a fixed cut names the field by that cut instead of its pattern.
-        if (i == 0 && Size.Cut is not null) return Lang.Get("zalmeno:field-" + Size.Cut);
+        if (i == BannerDesign.Field && Size.Cut is not null) return Lang.Get("zalmeno:field-" + Size.Cut);
         return BannerDesign.PatternName(i, code);
     }
 
@@ -548,10 +548,10 @@ public class HeraldryView : IDisposable
         // Starts from the configured codes for the selected layer.
         IEnumerable<string> codes = ZalmeNoSystem.Patterns.Layer(Sel);
         // A size with a fixed cut allows only the field's current pattern.
-        if (Sel == 0 && Size.Cut is not null)
-            codes = new List<string> { Target.Pattern[0] };
+        if (Sel == BannerDesign.Field && Size.Cut is not null)
+            codes = new List<string> { Target.Pattern[BannerDesign.Field] };
         // Details that the size cannot show are dropped.
-        if (Sel == 3 && Size.NoDetails.Count > 0)
+        if (Sel == BannerDesign.Detail && Size.NoDetails.Count > 0)
             codes = codes.Where(x => !Size.NoDetails.Contains(x)).ToList();
 
         var tiles = new List<Widget>();
@@ -568,7 +568,7 @@ public class HeraldryView : IDisposable
 
             // Figure layers may show the bare figure instead of the whole banner.
             Widget face = FigureTiles
-                && (Sel == 2 || Sel == 5)
+                && (Sel == BannerDesign.Charge || Sel == BannerDesign.Mark)
                 ? FigureFace(sim, code, TileW - 6, TileH - 6)
                 : Fit(Bitmap(sim, SizeCode), TileW - 6, TileH - 6, SizeCode);
 
@@ -588,10 +588,10 @@ public class HeraldryView : IDisposable
     private Widget FigureFace(BannerDesign d, string code, float w, float h)
     {
         // "none" has no figure, so its name is shown instead.
-        if (code == "none") return W.Box(w, h, W.Mid(W.Txt(PatternName(Sel, code), T.Centered(T.Caption(13f)))));
+        if (code == BannerDesign.None) return W.Box(w, h, W.Mid(W.Txt(PatternName(Sel, code), T.Centered(T.Caption(13f)))));
 
         var color = d.DrawColor(Sel);
-        var mir = Sel == 2 && d.Mirror;
+        var mir = Sel == BannerDesign.Charge && d.Mirror;
         // The key holds everything that changes the figure's pixels: direction, code, colour and
         // mirroring.
         var key = $"fig/{d.ChargeDir}/{code}/{color}{(mir ? "/m" : "")}";
@@ -628,9 +628,9 @@ public class HeraldryView : IDisposable
         // gold, or red when the field is gold. For example, stock {gold, blue} on a gold field
         // gives blue.
         var stock = Dyeing.Stock(Palette);
-        return stock.Keys.FirstOrDefault(c => c != d.DrawColor(0))
+        return stock.Keys.FirstOrDefault(c => c != d.DrawColor(BannerDesign.Field))
             ?? stock.Keys.FirstOrDefault()
-            ?? (d.DrawColor(0) == "gold" ? "red" : "gold");
+            ?? (d.DrawColor(BannerDesign.Field) == "gold" ? "red" : "gold");
     }
 
     /// <summary>Sets a pattern, giving an uncoloured layer a default tincture on the way in.</summary>
@@ -638,7 +638,7 @@ public class HeraldryView : IDisposable
     {
         t.Pattern[layer] = code;
         // The field is never given a default, and a colour already chosen is kept.
-        if (layer != 0 && code != "none" && string.IsNullOrEmpty(t.Color[layer]))
+        if (layer != BannerDesign.Field && code != BannerDesign.None && string.IsNullOrEmpty(t.Color[layer]))
             t.Color[layer] = DefaultColor(t);
     }
 
@@ -658,8 +658,8 @@ public class HeraldryView : IDisposable
         // The worn colour goes first even when out of stock.
         var worn = Current.HasLayer(Sel) ? Current.DrawColor(Sel) : null;
         if (worn is not null && !colors.Contains(worn)) colors.Insert(0, worn);
-        if (Sel == 0 && !colors.Contains("plain"))
-            colors.Add("plain");
+        if (Sel == BannerDesign.Field && !colors.Contains(BannerDesign.Plain))
+            colors.Add(BannerDesign.Plain);
 
         // Reached only when nothing is stocked, nothing is worn and the layer is not the field.
         if (colors.Count == 0)
@@ -675,7 +675,7 @@ public class HeraldryView : IDisposable
             // worn colour. Any other colour here is the worn, unstocked one.
             var tip = stock.TryGetValue(c, out var n)
                 ? Lang.Get("zalmeno:gui-color-tip", BannerDesign.ColorName(c), n)
-                : c == "plain" && c != worn
+                : c == BannerDesign.Plain && c != worn
                     ? Lang.Get("zalmeno:gui-color-plain")
                     : Lang.Get("zalmeno:gui-color-current", BannerDesign.ColorName(c));
 
@@ -700,12 +700,12 @@ public class HeraldryView : IDisposable
         var cfg = ZalmeNoSystem.Patterns;
         var pool = Dyeing.Stock(Palette).Keys.ToList();
         // A field must be a colour, and a single-paint set would give the same every time.
-        if (pool.Count < 2) pool = ZalmeNoSystem.Colors.Colors.Keys.Where(c => c != "plain").ToList();
+        if (pool.Count < 2) pool = ZalmeNoSystem.Colors.Colors.Keys.Where(c => c != BannerDesign.Plain).ToList();
 
         // The field takes a random cut and a random colour.
-        d.Pattern[0] = Pick(cfg.Cuts);
-        d.Color[0] = Pick(pool);
-        var field = d.Color[0];
+        d.Pattern[BannerDesign.Field] = Pick(cfg.Cuts);
+        d.Color[BannerDesign.Field] = Pick(pool);
+        var field = d.Color[BannerDesign.Field];
 
         // Picks any pool colour except the one given, falling back to the whole pool when nothing
         // else is left.
@@ -721,17 +721,17 @@ public class HeraldryView : IDisposable
         {
             if (rnd.NextDouble() < p)
             {
-                d.Pattern[layer] = Pick(list.Where(x => x != "none").ToList());
+                d.Pattern[layer] = Pick(list.Where(x => x != BannerDesign.None).ToList());
                 d.Color[layer] = Other(field);
             }
-            else { d.Pattern[layer] = "none"; d.Color[layer] = null; }
+            else { d.Pattern[layer] = BannerDesign.None; d.Color[layer] = null; }
         }
 
-        Fill(1, 0.45, cfg.Divisions);
-        Fill(4, 0.35, cfg.Ordinaries);
-        Fill(2, 0.8, cfg.Emblems);
-        Fill(5, 0.15, cfg.Emblems);
-        Fill(3, 0.5, cfg.Details.Where(x => !Size.NoDetails.Contains(x)).ToList());
+        Fill(BannerDesign.Division, 0.45, cfg.Divisions);
+        Fill(BannerDesign.Ordinary, 0.35, cfg.Ordinaries);
+        Fill(BannerDesign.Charge, 0.8, cfg.Emblems);
+        Fill(BannerDesign.Mark, 0.15, cfg.Emblems);
+        Fill(BannerDesign.Detail, 0.5, cfg.Details.Where(x => !Size.NoDetails.Contains(x)).ToList());
 
         // Weighted toward a single device.
         var arrangements = cfg.Arrangements.Where(Size.Has).ToList();
@@ -743,11 +743,11 @@ public class HeraldryView : IDisposable
 
         // Only layers whose rolled pattern takes lines can get a non-straight line, with a 40%
         // chance.
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < BannerDesign.Layers; i++)
             d.Line[i] = BannerDesign.HasLines(i, d.Pattern[i]) && rnd.NextDouble() < 0.4
-                ? Pick(cfg.Lines) : "straight";
+                ? Pick(cfg.Lines) : BannerDesign.Straight;
 
-        d.Diaper = rnd.NextDouble() < 0.25 ? Pick(cfg.Diapers) : "none";
+        d.Diaper = rnd.NextDouble() < 0.25 ? Pick(cfg.Diapers) : BannerDesign.None;
         d.ChargeSize = rnd.NextDouble() < 0.25 ? Pick(cfg.Sizes) : "normal";
         d.Mirror = rnd.NextDouble() < 0.2;
         d.MarkPos = Pick(cfg.MarkPositions);

@@ -25,8 +25,7 @@ namespace SyriRex;
 public class ItemBackStandard : Item
 {
     /// <summary>
-    /// Used both by DesignOf's sanitizing and by Acquire; BackStandardTextureSource passes the same
-    /// "m" as a literal.
+    /// Used by DesignOf's sanitizing, by Acquire and by BackStandardTextureSource.
     /// </summary>
     public const string SizeCode = "m";
     static readonly AssetLocation ShapeLoc = new AssetLocation("zalmeno", "shapes/item/backstandard.json");
@@ -133,7 +132,7 @@ public class ItemBackStandard : Item
         // registered design is always stripped.
         if (ArmsRegistry.MayUse(rec, player?.PlayerUID, ArmsRegistry.IsAdmin(player))) return;
         // Removing the lhbanner attribute leaves a blank standard.
-        stack.Attributes.RemoveAttribute("lhbanner");
+        stack.Attributes.RemoveAttribute(BannerDesign.AttrKey);
         // The notice is shown only on the client; on the server the design is stripped silently.
         if (api is ICoreClientAPI capi) LHNotice.Show(capi, "zalmeno-armsforeign", ArmsRegistry.DenyText(rec));
     }
@@ -188,11 +187,10 @@ public class BackStandardTextureSource : ITexPositionSource
             var composer = ZalmeNoSystem.Composer;
             if (composer != null)
             {
-                // Uses the literal "m", which matches ItemBackStandard.SizeCode.
-                if (textureCode == "banner") return composer.BannerTexPos(design, "m");
-                // When layer 3 is present, the trim uses its draw color; otherwise null is passed
-                // to TrimTexPos.
-                if (textureCode == "trim") return composer.TrimTexPos(design.HasLayer(3) ? design.DrawColor(3) : null);
+                if (textureCode == "banner") return composer.BannerTexPos(design, ItemBackStandard.SizeCode);
+                // When the detail layer is present, the trim uses its draw color; otherwise null is
+                // passed to TrimTexPos.
+                if (textureCode == "trim") return composer.TrimTexPos(design.HasLayer(BannerDesign.Detail) ? design.DrawColor(BannerDesign.Detail) : null);
             }
             return itemSource[textureCode];
         }
