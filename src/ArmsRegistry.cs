@@ -435,8 +435,8 @@ public class ArmsRegistrySystem : ModSystem
         var who = a[0] as string;
         // Онлайн — по нику в регистре игры; не в сети — по тому, как вошёл последний раз.
         string uid = null, name = who;
-        if (sapi.World.AllOnlinePlayers.FirstOrDefault(x => string.Equals(x.PlayerName, who, StringComparison.OrdinalIgnoreCase)) is { } on_)
-        { uid = on_.PlayerUID; name = on_.PlayerName; }
+        if (sapi.World.AllOnlinePlayers.FirstOrDefault(x => string.Equals(x.PlayerName, who, StringComparison.OrdinalIgnoreCase)) is { } online)
+        { uid = online.PlayerUID; name = online.PlayerName; }
         else if (sapi.PlayerData.GetPlayerDataByLastKnownName(who) is { } pd)
         { uid = pd.PlayerUID; name = pd.LastKnownPlayername ?? who; }
         // If neither lookup finds the player, uid stays null; Trust then answers arms-err-noplayer

@@ -131,10 +131,10 @@ public class BEDyeTable : BlockEntityOpenableContainer
         if (!target.FitsSize(banner.Size)) return Lang.Get("zalmeno:status-badsize");
 
         // Чужой зарегистрированный герб нельзя нанести, если знамя уже не несёт его.
-        ArmsRecord gerb = ArmsRegistry.For(Api)?.Foreign(target, byUid, admin);
+        ArmsRecord foreign = ArmsRegistry.For(Api)?.Foreign(target, byUid, admin);
         // A foreign record blocks the change only when the banner's current fingerprint differs
         // from the target's.
-        if (gerb != null && current.Fingerprint != target.Fingerprint) return ArmsRegistry.DenyText(gerb);
+        if (foreign != null && current.Fingerprint != target.Fingerprint) return ArmsRegistry.DenyText(foreign);
 
         // The plan reads the palette as the slots hold it now.
         Dyeing.Plan plan = Dyeing.Make(current, target, Dyeing.Palette(inventory));

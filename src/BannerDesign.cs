@@ -11,6 +11,7 @@
 using System.Collections.Generic;
 using System.Text;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
 namespace SyriRex
@@ -325,11 +326,11 @@ namespace SyriRex
                 var sb = new StringBuilder("f-").Append(DrawColor(Field));
                 // The same tag, pattern, colour and line form serves every charged layer; absent
                 // layers add nothing.
-                void L(int i, string tag) { if (HasLayer(i)) { sb.Append('|').Append(tag).Append('-').Append(Pattern[i]).Append('-').Append(DrawColor(i)); if (Line[i] != Straight) sb.Append('~').Append(Line[i]); } }
-                L(Division, "d"); L(Ordinary, "o"); L(Charge, "c");
+                void AddLayer(int i, string tag) { if (HasLayer(i)) { sb.Append('|').Append(tag).Append('-').Append(Pattern[i]).Append('-').Append(DrawColor(i)); if (Line[i] != Straight) sb.Append('~').Append(Line[i]); } }
+                AddLayer(Division, "d"); AddLayer(Ordinary, "o"); AddLayer(Charge, "c");
                 // Mirror counts toward the arms but charge size doesn't.
                 if (HasLayer(Charge)) { if (Arrangement != "one") sb.Append('-').Append(Arrangement); if (Mirror) sb.Append("-m"); }
-                L(Mark, "m"); if (HasLayer(Mark) && MarkPos != "canton") sb.Append('@').Append(MarkPos);
+                AddLayer(Mark, "m"); if (HasLayer(Mark) && MarkPos != "canton") sb.Append('@').Append(MarkPos);
                 return sb.ToString();
             }
         }
@@ -339,24 +340,24 @@ namespace SyriRex
         /// <summary>
         /// i must be 0 to 5, since it indexes LayerCodes.
         /// </summary>
-        public static string LayerName(int i) => Vintagestory.API.Config.Lang.Get("zalmeno:layer-" + LayerCodes[i]);
+        public static string LayerName(int i) => Lang.Get("zalmeno:layer-" + LayerCodes[i]);
         /// <summary>
         /// Mark patterns use the emblem keys because both layers draw from the Emblems list; mark
         /// code X looks up zalmeno:emblem-X.
         /// </summary>
         private static string NameKey(int i, string code) => "zalmeno:" + (i == Mark ? "emblem" : LayerCodes[i]) + "-" + code;
-        public static string PatternName(int i, string code) => Vintagestory.API.Config.Lang.Get(NameKey(i, code));
+        public static string PatternName(int i, string code) => Lang.Get(NameKey(i, code));
         /// <summary>
         /// A null colour looks up the plain name.
         /// </summary>
-        public static string ColorName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:color-" + (code ?? Plain));
-        public static string ArrangementName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:arr-" + code);
-        public static string FinialName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:finial-" + code);
-        public static string LineName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:line-" + code);
-        public static string DiaperName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:diaper-" + code);
-        public static string SizeName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:size-" + code);
-        public static string StyleName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:chargestyle-" + code);
-        public static string MarkPosName(string code) => Vintagestory.API.Config.Lang.Get("zalmeno:markpos-" + code);
+        public static string ColorName(string code) => Lang.Get("zalmeno:color-" + (code ?? Plain));
+        public static string ArrangementName(string code) => Lang.Get("zalmeno:arr-" + code);
+        public static string FinialName(string code) => Lang.Get("zalmeno:finial-" + code);
+        public static string LineName(string code) => Lang.Get("zalmeno:line-" + code);
+        public static string DiaperName(string code) => Lang.Get("zalmeno:diaper-" + code);
+        public static string SizeName(string code) => Lang.Get("zalmeno:size-" + code);
+        public static string StyleName(string code) => Lang.Get("zalmeno:chargestyle-" + code);
+        public static string MarkPosName(string code) => Lang.Get("zalmeno:markpos-" + code);
 
         /// <summary>Divisions and ordinaries take a line; other layers don't.</summary>
         public static bool HasLines(int layer, string pattern)
@@ -371,7 +372,7 @@ namespace SyriRex
         /// <summary>
         /// The ?? fallbacks below depend on this yielding null for a missing key.
         /// </summary>
-        private static string Opt(string key) => Vintagestory.API.Config.Lang.GetIfExists(key);
+        private static string Opt(string key) => Lang.GetIfExists(key);
 
         // Optional per-gender lang keys, falling back to the plain colour name.
         public static string ColorAdj(string color, string gender) => Opt("zalmeno:color-" + (color ?? Plain) + "-" + gender) ?? ColorName(color);
@@ -384,7 +385,7 @@ namespace SyriRex
         private static (string bl, string g) Noun(int i, string code)
         {
             string k = NameKey(i, code);
-            return (Opt(k + "-bl") ?? Vintagestory.API.Config.Lang.Get(k), Opt(k + "-g") ?? "m");
+            return (Opt(k + "-bl") ?? Lang.Get(k), Opt(k + "-g") ?? "m");
         }
 
         /// <summary>
@@ -398,8 +399,8 @@ namespace SyriRex
             // The size word goes before colour and line, so a non-normal charge reads size,
             // colour, line, then noun.
             if (i == Charge && ChargeSize != "normal") col = (Opt("zalmeno:size-" + ChargeSize + "-" + g) ?? SizeName(ChargeSize)) + " " + col;
-            string p = Vintagestory.API.Config.Lang.Get("zalmeno:bl-part", col, bl);
-            if (i == Charge && Mirror) p += Opt("zalmeno:mirror-" + g) ?? Vintagestory.API.Config.Lang.Get("zalmeno:mirror");
+            string p = Lang.Get("zalmeno:bl-part", col, bl);
+            if (i == Charge && Mirror) p += Opt("zalmeno:mirror-" + g) ?? Lang.Get("zalmeno:mirror");
             return p;
         }
 
@@ -415,18 +416,18 @@ namespace SyriRex
             if (HasLayer(Charge))
             {
                 string e = Part(Charge);
-                if (Arrangement != "one") e += Vintagestory.API.Config.Lang.Get("zalmeno:bl-arr-" + Arrangement);
+                if (Arrangement != "one") e += Lang.Get("zalmeno:bl-arr-" + Arrangement);
                 dyn.Add(e);
             }
             // The mark phrase template is chosen by position, so each mark position needs its own
             // bl-mark key.
-            if (HasLayer(Mark)) dyn.Add(Vintagestory.API.Config.Lang.Get("zalmeno:bl-mark-" + MarkPos, Part(Mark)));
+            if (HasLayer(Mark)) dyn.Add(Lang.Get("zalmeno:bl-mark-" + MarkPos, Part(Mark)));
 
             // The field colour uses its -prep form when one exists.
-            var bl = new StringBuilder(Vintagestory.API.Config.Lang.Get("zalmeno:bl-field", Opt("zalmeno:color-" + DrawColor(Field) + "-prep") ?? ColorName(DrawColor(Field))));
-            if (Diaper != None) bl.Append(Vintagestory.API.Config.Lang.Get("zalmeno:bl-diaper", Vintagestory.API.Config.Lang.Get("zalmeno:diaper-" + Diaper)));
-            if (dyn.Count > 0) bl.Append(Vintagestory.API.Config.Lang.Get("zalmeno:bl-colon")).Append(string.Join(", ", dyn));
-            if (HasLayer(Detail)) bl.Append(Vintagestory.API.Config.Lang.Get("zalmeno:bl-detail", Part(Detail)));
+            var bl = new StringBuilder(Lang.Get("zalmeno:bl-field", Opt("zalmeno:color-" + DrawColor(Field) + "-prep") ?? ColorName(DrawColor(Field))));
+            if (Diaper != None) bl.Append(Lang.Get("zalmeno:bl-diaper", Lang.Get("zalmeno:diaper-" + Diaper)));
+            if (dyn.Count > 0) bl.Append(Lang.Get("zalmeno:bl-colon")).Append(string.Join(", ", dyn));
+            if (HasLayer(Detail)) bl.Append(Lang.Get("zalmeno:bl-detail", Part(Detail)));
             bl.Append('.');
             string s = bl.ToString();
             // Only the first character is uppercased; the rest keeps the lang strings' case.
@@ -439,8 +440,8 @@ namespace SyriRex
         public void Describe(StringBuilder dsc, bool pole, bool showCut = true)
         {
             dsc.AppendLine(Blazon());
-            if (showCut) dsc.AppendLine(Vintagestory.API.Config.Lang.Get("zalmeno:info-cut", PatternName(Field, Pattern[Field])));
-            if (pole && Finial != "spear") dsc.AppendLine(Vintagestory.API.Config.Lang.Get("zalmeno:info-finial", FinialName(Finial)));
+            if (showCut) dsc.AppendLine(Lang.Get("zalmeno:info-cut", PatternName(Field, Pattern[Field])));
+            if (pole && Finial != "spear") dsc.AppendLine(Lang.Get("zalmeno:info-finial", FinialName(Finial)));
         }
     }
 

@@ -114,7 +114,7 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
         readonly Dictionary<string, Entry> map = new();
         // (entry, time parked): displaced and evicted entries are freed a
         // second later, not while a frame may still use them.
-        readonly List<(Entry e, long deadline)> dead = new();
+        readonly List<(Entry e, long parked)> dead = new();
 
         /// <summary>
         /// A hit refreshes Used, which keeps the entry out of the next eviction; null means the
@@ -149,7 +149,7 @@ public class BlockBanner : Block, IMultiBlockColSelBoxes
             // index. The tuple's second value is the parking time, and an entry is freed once 1000
             // ms have passed since then.
             for (int i = dead.Count - 1; i >= 0; i--)
-                if (now - dead[i].deadline >= 1000) { Free(dead[i].e); dead.RemoveAt(i); }
+                if (now - dead[i].parked >= 1000) { Free(dead[i].e); dead.RemoveAt(i); }
         }
 
         /// <summary>

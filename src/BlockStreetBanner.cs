@@ -350,8 +350,7 @@ namespace SyriRex
             var old = Design;
             base.FromTreeAttributes(tree, worldForResolving);
             // The mesh is rebuilt here only when the span changed and the design did not.
-            bool sign = !Design.SameAs(old);
-            if (geom && !sign && Api is ICoreClientAPI) { GenMesh(); MarkDirty(true); }
+            if (geom && Design.SameAs(old) && Api is ICoreClientAPI) { GenMesh(); MarkDirty(true); }
         }
 
         public override void OnBlockRemoved()

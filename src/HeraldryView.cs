@@ -284,7 +284,7 @@ public class HeraldryView : IDisposable
                 BannerDesign.FinialName, Target.Finial, (d, c) => d.Finial = c));
         }
 
-        var colCol = W.Col(6, layers.ToArray());
+        var layerCol = W.Col(6, layers.ToArray());
 
         // ---- tabs: patterns or saved designs ------------------------
         var tabs = W.Row(4,
@@ -361,7 +361,7 @@ public class HeraldryView : IDisposable
 
         // Banner, layers and picker sit top-aligned in one row, with the full-width action strip
         // under them.
-        return W.Col(10, W.RowTop(24, head, colCol, picker), actions);
+        return W.Col(10, W.RowTop(24, head, layerCol, picker), actions);
     }
 
     // ---- atoms ---------------------------------------------------------------
@@ -430,7 +430,7 @@ public class HeraldryView : IDisposable
         return Click(box, rowW, RowH, () =>
         {
             Sel = i;
-                    SavedTab = false;
+            SavedTab = false;
             Sfx.Tab();
             Poke.Fire();
         }, tip);
@@ -447,19 +447,17 @@ public class HeraldryView : IDisposable
     private Widget Choices(IEnumerable<string> codes, Func<string, string> name, string current,
         Action<BannerDesign, string> set, int cols = 2)
     {
-        var codeList = codes.ToList();
         // The width is shared evenly after 4-pixel gaps: two columns give floor((236 − 4) / 2) =
         // 116, three give floor((236 − 8) / 3) = 76.
         var w = (float)Math.Floor((MidW - 4 * (cols - 1)) / cols);
         var items = new List<Widget>();
-        foreach (var c in codeList)
+        foreach (var c in codes)
         {
-            var code = c;
             items.Add(Choice(name(c), current == c, () =>
             {
                 Sfx.Toggle();
                 // Each choice goes through Change, so it is undoable and sanitized.
-                Change(d => set(d, code));
+                Change(d => set(d, c));
             }, w));
         }
         return new SizedBox(MidW, null, new Wrap(FlexDirection.Row, 4f, 4f, Gui.Widgets.Layout.MainAxisAlignment.Start,
@@ -555,9 +553,8 @@ public class HeraldryView : IDisposable
             codes = codes.Where(x => !Size.NoDetails.Contains(x)).ToList();
 
         var tiles = new List<Widget>();
-        foreach (var c in codes)
+        foreach (var code in codes)
         {
-            var code = c;
             // Each tile previews Target with this code applied to a sanitized clone, which may
             // also pick up a default colour from SetPattern, so the tile shows what tapping would
             // produce.
@@ -670,7 +667,6 @@ public class HeraldryView : IDisposable
         foreach (var c in colors)
         {
             var current = Target.DrawColor(Sel) == c;
-            var color = c;
             // Stocked colours show their name and count. Plain shows its own hint unless it is the
             // worn colour. Any other colour here is the worn, unstocked one.
             var tip = stock.TryGetValue(c, out var n)
@@ -685,7 +681,7 @@ public class HeraldryView : IDisposable
             {
                 Sfx.Toggle();
                 // The layer is read at tap time, and the colour goes through Change.
-                Change(t => t.Color[Sel] = color);
+                Change(t => t.Color[Sel] = c);
             }, tip));
         }
         return new SizedBox(PickW, null, new Wrap(FlexDirection.Row, 4f, 4f, Gui.Widgets.Layout.MainAxisAlignment.Start,

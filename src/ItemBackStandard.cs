@@ -58,7 +58,7 @@ public class ItemBackStandard : Item
         // A missing shape returns before any hold is taken, so nothing needs releasing.
         if (LoadShape() is not { } shape) return null;
         var composer = ZalmeNoSystem.Composer;
-        var serial = composer?.Acquire(design, SizeCode);
+        var texRef = composer?.Acquire(design, SizeCode);
         try
         {
             capi.Tesselator.TesselateShape("lhbackstandard", shape, out var mesh, new BackStandardTextureSource(capi, this, design));
@@ -68,13 +68,13 @@ public class ItemBackStandard : Item
         catch (System.Exception e)
         {
             // Сетка не собралась — отпустить держание, взятое Acquire выше.
-            composer?.Release(serial);
+            composer?.Release(texRef);
             capi.Logger.Warning("[zalmeno] штандарт за спиной: сетка не собралась: {0}", e.Message);
             return null;
         }
         // On success, the hold from Acquire goes to the cache with the mesh instead of being
         // released here.
-        cache.Put(capi, key, ready, serial);
+        cache.Put(capi, key, ready, texRef);
         return ready;
     }
 
